@@ -153,7 +153,7 @@ public sealed partial class AudioEngine : IDisposable
         {
             try
             {
-                var enc = OpusEncoder.Create(SampleRate, Channels, OpusApplication.OPUS_APPLICATION_VOIP);
+                var enc = new OpusEncoder(SampleRate, Channels, OpusApplication.OPUS_APPLICATION_VOIP);
                 enc.Bitrate = bitrate;
                 enc.Complexity = complexity;
                 enc.UseVBR = vbr;

@@ -191,7 +191,7 @@ public sealed partial class AudioEngine
 
                         // The decoder is created lazily on the render thread, which is the only
                         // thread that decodes, so it needs no lock.
-                        _decoder ??= OpusDecoder.Create(SampleRate, Channels);
+                        _decoder ??= new OpusDecoder(SampleRate, Channels);
 
                         // Decode in the render thread - one frame per 20 ms period.
                         // Keeping this off the RX thread means OpusDecoder.Decode() is never

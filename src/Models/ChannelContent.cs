@@ -19,7 +19,7 @@ public sealed class ChannelContent
     public string Description { get; set; } = "";
 
     [JsonPropertyName("contentMode")]
-    public DashboardContentMode ContentMode { get; set; } = DashboardContentMode.News;
+    public DashboardContentMode ContentMode { get; set; } = DashboardContentMode.Posts;
 
     [JsonPropertyName("allowReactions")]
     public bool AllowReactions { get; set; } = true;

@@ -13,7 +13,7 @@ public class UserInfo
     public VoiceFlags Flags        { get; set; }
     public uint   Ping        { get; set; }   // ms
     public string Bio              { get; set; } = "";
-    public UserStatus Status       { get; set; } = UserStatus.Available;
+    public UserStatus Status       { get; set; } = UserStatus.Online;
     public string Activity    { get; set; } = "";
     public bool IsBot              { get; set; }
     public string BotDescription   { get; set; } = "";

@@ -69,3 +69,47 @@ public record LicenseEntry(
     [property: JsonPropertyName("activated_at")] string ActivatedAt,
     [property: JsonPropertyName("bound_ip")] string BoundIp
 );
+
+public record UserProfile(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("email")] string Email,
+    [property: JsonPropertyName("avatar_url")] string? AvatarUrl,
+    [property: JsonPropertyName("banner_url")] string? BannerUrl,
+    [property: JsonPropertyName("bio")] string? Bio,
+    [property: JsonPropertyName("profile_id")] string? ProfileId,
+    [property: JsonPropertyName("custom_status")] string? CustomStatus
+);
+
+public record FriendEntry(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("friendship_id")] int FriendshipId,
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("avatar_url")] string AvatarUrl,
+    [property: JsonPropertyName("status")] string Status
+);
+
+/// <summary>
+/// Binds both GET /api/friends/pending and the WebSocket friend_request envelope.
+/// </summary>
+public record FriendRequest(
+    [property: JsonPropertyName("request_id")] int RequestId,
+    [property: JsonPropertyName("user_id")] int UserId,
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("created_at")] string CreatedAt
+);
+
+public record UserSearchResult(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("profile_id")] string ProfileId
+);
+
+public record DmConversation(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("avatar_url")] string AvatarUrl,
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("last_message")] string? LastMessage,
+    [property: JsonPropertyName("unread_count")] int UnreadCount
+);

@@ -27,7 +27,7 @@ public sealed class AudioNotificationService
         {
             try
             {
-                using var reader = new AudioFileReader(path);
+                using var reader = new MediaFoundationReader(path);
                 using var output = new WaveOutEvent();
                 output.Init(reader);
                 output.Play();

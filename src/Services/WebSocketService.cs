@@ -27,12 +27,12 @@ public sealed class WebSocketService
     public event Action<string, JsonObject>? EventReceived;
 
     // Fires when a DM arrives on the current user's side
-    public event Action<Models.DmMessage>? DmReceived;
+    public event Action<DmMessage>? DmReceived;
 
     // Fires when a user's status changes.
     public event Action<int, string>? StatusUpdated;
     public event Action<int, string>? ProfileUpdated;
-    public event Action<Models.FriendRequest>? FriendRequestReceived;
+    public event Action<FriendRequest>? FriendRequestReceived;
     public event Action? Reconnected;
     public event Action? FriendAccepted;
 
@@ -141,12 +141,12 @@ public sealed class WebSocketService
                 case "dm_received":
                     // The DM sits under "message". If that field is missing, this throws and the
                     // message is dropped.
-                    var msg = JsonSerializer.Deserialize<Models.DmMessage>(
+                    var msg = JsonSerializer.Deserialize<DmMessage>(
                         obj["message"]!.ToJsonString(),
                         new JsonSerializerOptions
                         {
                             PropertyNameCaseInsensitive = true,
-                            Converters = { new Converters.BoolFromIntConverter() }
+                            Converters = { new BoolFromIntConverter() }
                         });
                     if (msg is not null) DmReceived?.Invoke(msg);
                     break;
@@ -172,7 +172,7 @@ public sealed class WebSocketService
                 case "friend_request":
                     // Unlike dm_received, the whole envelope object is deserialized as the
                     // request.
-                    var fr = JsonSerializer.Deserialize<Models.FriendRequest>(
+                    var fr = JsonSerializer.Deserialize<FriendRequest>(
                         obj.ToJsonString(),
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (fr is not null) FriendRequestReceived?.Invoke(fr);

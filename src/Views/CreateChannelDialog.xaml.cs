@@ -33,9 +33,7 @@ public partial class CreateChannelDialog : Window
     public CreateChannelDialog()
     {
         InitializeComponent();
-        // Shadow is disabled here because the XAML border draws its own DropShadowEffect inside
-        // the transparent window.
-        WindowHelper.EnableRoundedCorners(this, enableShadow: false); // eigener DropShadow-Border im XAML
+        WindowHelper.EnableRoundedCorners(this); // eigener DropShadow-Border im XAML
         _isEdit = false;
         BuildColorSwatches();
         SelectBaseType(ChannelType.Voice);
@@ -316,7 +314,6 @@ public partial class CreateChannelDialog : Window
             WriteRole:     writeRole,
             ViewRole:      viewRole,
             IconUrl:       IconBox.Text.Trim(),
-            OwnerDid:      "",
             BannerData:    _bannerData,
             BannerExt:     _bannerExt,
             TextColor:     textColorHex);

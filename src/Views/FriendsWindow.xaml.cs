@@ -96,6 +96,43 @@ namespace GaldaRen.WPF.Views
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     }
 
+    public sealed class FriendVm : System.ComponentModel.INotifyPropertyChanged
+    {
+        public int    Id           { get; init; }
+        public int    FriendshipId { get; init; }
+        public string Username     { get; init; } = "";
+        public string AvatarUrl    { get; init; } = "";
+        private string _status = "offline";
+        public string Status
+        {
+            get => _status;
+            set { if (_status == value) return; _status = value; PropertyChanged?.Invoke(this, new(nameof(Status))); }
+        }
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    }
+
+    public sealed class RequestVm
+    {
+        public int    RequestId { get; init; }
+        public int    UserId    { get; init; }
+        public string Username  { get; init; } = "";
+        public string Since     { get; init; } = "";
+    }
+
+    public sealed class SearchResultVm : System.ComponentModel.INotifyPropertyChanged
+    {
+        public int    Id        { get; init; }
+        public string Username  { get; init; } = "";
+        public string ProfileId { get; init; } = "";
+        private bool _isAlreadyFriend;
+        public bool IsAlreadyFriend
+        {
+            get => _isAlreadyFriend;
+            set { if (_isAlreadyFriend == value) return; _isAlreadyFriend = value; PropertyChanged?.Invoke(this, new(nameof(IsAlreadyFriend))); }
+        }
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    }
+
     // ── FriendsWindow ─────────────────────────────────────────────────────
 
     public partial class FriendsWindow : Window

@@ -214,7 +214,7 @@ public partial class ProfilePanel : UserControl
         LoginLoadingBorder.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private static void PersistSession(AuthResponse data)
+    internal static void PersistSession(AuthResponse data)
     {
         // The token is set first, then every account field is copied into settings and saved in
         // one call. Missing optional fields are stored as empty strings so later reads never see
