@@ -1273,6 +1273,7 @@ namespace GaldaRen.WPF.ViewModels
         private void ApplyAudioSettings()
         {
             var s = SettingsService.Instance.Current;
+            _audio.ApplyOpusSettings(s);
             _audio.NoiseGateEnabled   = s.NoiseGateEnabled;
             _audio.NoiseGateThreshold = s.NoiseGateThreshold;
             _audio.AgcEnabled         = s.AgcEnabled;
