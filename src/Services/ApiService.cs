@@ -33,7 +33,7 @@ public sealed class ApiService
     /// the token is read from settings on each access instead of being cached.
     /// </summary>
     public static readonly ApiService Instance = new();
-    private const string BaseUrl = "https://chat-backend.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GALDAREN_API_URL") ?? "https://chat-backend.example";
     /// <summary>
     /// One HttpClient is shared for the whole process so connections are reused. Every request made
     /// through it is cut off after 15 seconds.

@@ -30,7 +30,7 @@ public sealed class UpdateService
 {
     public static readonly UpdateService Instance = new();
 
-    private const string ManifestUrl = "https://voice-server.example/api/update/latest";
+    private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("GALDAREN_UPDATE_URL") ?? "https://voice-server.example/api/update/latest";
 
     /// <summary>Version string shown to the user.</summary>
     public const string DisplayVersion = "1.2.0-Frozen";

@@ -17,7 +17,7 @@ public sealed class WebSocketService
     /// </summary>
     public static readonly WebSocketService Instance = new();
 
-    private const string WsBaseUrl = "wss://voice-server.example/ws";
+    private static readonly string WsBaseUrl = Environment.GetEnvironmentVariable("GALDAREN_WS_URL") ?? "wss://voice-server.example/ws";
 
     private ClientWebSocket? _ws;
     private CancellationTokenSource? _cts;
