@@ -4,6 +4,8 @@ using GaldaRen.WPF.Services;
 
 namespace GaldaRen.Tests;
 
+/// <summary>In the web services' collection: SettingsService.Load replaces the settings that hold ApiService's token.</summary>
+[Collection("web services")]
 public class StartTests
 {
     [Fact]
