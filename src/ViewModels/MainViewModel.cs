@@ -50,6 +50,7 @@ namespace GaldaRen.WPF.ViewModels
                 OnPropertyChanged(nameof(MyStatusColor));
                 OnPropertyChanged(nameof(MyNickname));
                 OnPropertyChanged(nameof(ServerId));
+                OnPropertyChanged(nameof(CanWriteInCurrentChannel));
                 PermissionsCommand?.Refresh();
                 UsePrivKeyCommand?.Refresh();
                 ServerSettingsCommand?.Refresh();
