@@ -19,6 +19,7 @@ public partial class CreateChannelDialog : Window
     private ChannelType    _baseType = ChannelType.Voice;
     private byte[]?        _bannerData = null;
     private string         _bannerExt = "png";
+    private string         _bannerUrl = "";
 
     // Typnamen-Farben
     private static readonly string[] s_swatches = new[]
@@ -55,6 +56,7 @@ public partial class CreateChannelDialog : Window
         DescBox.Text           = existing.Description;
         IconBox.Text           = existing.IconUrl;
         TextColorHexBox.Text   = existing.TextColor;
+        _bannerUrl             = existing.BannerUrl;
         MaxUsersBox.Text       = existing.MaxUsers.ToString();
         PermanentBox.IsChecked = existing.IsPermanent;
         LogChannelBox.IsChecked = existing.IsLogChannel;
@@ -314,6 +316,7 @@ public partial class CreateChannelDialog : Window
             WriteRole:     writeRole,
             ViewRole:      viewRole,
             IconUrl:       IconBox.Text.Trim(),
+            BannerUrl:     _bannerUrl,
             BannerData:    _bannerData,
             BannerExt:     _bannerExt,
             TextColor:     textColorHex);
