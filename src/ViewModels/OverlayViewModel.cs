@@ -17,9 +17,9 @@ public sealed class OverlayParticipant : ViewModelBase
     private string _nickname = "";
     public string Nickname { get => _nickname; set => Set(ref _nickname, value); }
 
-    public bool IsTalking  { get => _isTalking;  set { Set(ref _isTalking,  value); OnPropertyChanged(nameof(StatusColor)); } }
-    public bool IsMuted    { get => _isMuted;    set { Set(ref _isMuted,    value); OnPropertyChanged(nameof(StatusColor)); } }
-    public bool IsDeafened { get => _isDeafened; set { Set(ref _isDeafened, value); OnPropertyChanged(nameof(StatusColor)); } }
+    public bool IsTalking  { get => _isTalking;  set { Set(ref _isTalking,  value); OnPropertyChanged(nameof(StatusColor)); OnPropertyChanged(nameof(StatusIcon)); } }
+    public bool IsMuted    { get => _isMuted;    set { Set(ref _isMuted,    value); OnPropertyChanged(nameof(StatusColor)); OnPropertyChanged(nameof(StatusIcon)); } }
+    public bool IsDeafened { get => _isDeafened; set { Set(ref _isDeafened, value); OnPropertyChanged(nameof(StatusColor)); OnPropertyChanged(nameof(StatusIcon)); } }
 
     /// <summary>
     /// The order sets precedence: talking beats muted, which beats deafened, so a muted user who is
