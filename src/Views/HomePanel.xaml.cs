@@ -17,12 +17,8 @@ public partial class HomePanel : UserControl
     {
         InitializeComponent();
         DataContext = _vm;
-        Loaded += (_, _) =>
-        {
-            HookAccountChanges();
-            _ = _vm.LoadAsync();
-        };
-        // LoadAsync loads once per instance; showing the panel again only reloads after Refresh.
+        Loaded += (_, _) => HookAccountChanges();
+        // Loads when first shown (LoadAsync loads once per instance); later shows reload only after Refresh.
         IsVisibleChanged += (_, e) => { if (e.NewValue is true) _ = _vm.LoadAsync(); };
     }
 
