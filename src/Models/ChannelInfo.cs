@@ -52,6 +52,8 @@ public class ChannelInfo
                 BannerUrl      = inner.AtEnd ? "" : inner.ReadStr(),
                 TextColor      = inner.AtEnd ? "" : inner.ReadStr(),
                 MessageCount   = inner.AtEnd ? 0u : inner.ReadU32(),
+                WriteRole      = inner.AtEnd ? UserRole.Guest : (UserRole)inner.ReadU8(),
+                ViewRole       = inner.AtEnd ? UserRole.Guest : (UserRole)inner.ReadU8(),
             };
         }
 

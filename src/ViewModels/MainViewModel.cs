@@ -846,6 +846,17 @@ namespace GaldaRen.WPF.ViewModels
                         m.IsDeleted = true;
             });
 
+            // Others' likes; the own one was already counted by OnLikeMessage. The displayed list
+            // holds the stored messages, so the stored lists alone are counted.
+            _net.OnMessageReactUpdate += (serverMsgId, clientId, delta) => Application.Current.Dispatcher.Invoke(() =>
+            {
+                if (clientId == _net.MyClientId || serverMsgId == 0) return;
+                foreach (var list in _channelMessages.Values)
+                    foreach (var m in list)
+                        if (m.ServerMessageId == serverMsgId)
+                            m.LikeCount = System.Math.Max(0, m.LikeCount + delta);
+            });
+
             _net.OnPingUpdate += ms => Application.Current.Dispatcher.Invoke(() => PingMs = ms);
 
             // Results of creating a privilege key are ignored here; only using a key produces a
@@ -1291,6 +1302,7 @@ namespace GaldaRen.WPF.ViewModels
         public void StartPtt()
         {
             if (!IsConnected || IsMuted) return;
+            _audio.StartCapture();
             _audio.SetPushToTalk(true);
         }
 

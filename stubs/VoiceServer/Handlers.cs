@@ -41,6 +41,7 @@ public sealed partial class VoiceServer
     private readonly Settings _settings = new();
     private readonly Dictionary<ulong, ChatEntry> _messages = new();
     private readonly Dictionary<string, KeyEntry> _keys = new();
+    private readonly Dictionary<string, string> _redeemed = new();        // used key -> unique id that redeemed it
     private readonly Dictionary<string, Role> _roles = new();             // by unique id, kept across connects
     private readonly Dictionary<string, string> _registered = new();      // unique id -> nickname
     private readonly Dictionary<string, DateTime> _bans = new();          // unique id or address -> until
@@ -83,7 +84,7 @@ public sealed partial class VoiceServer
         switch (type)
         {
             case Msg.Pong:                    Pong(s); break;
-            case Msg.ChannelCreate:           if (Need(s, Role.Admin)) { var c = new Channel { Id = (ushort)(_channels.Max(x => x.Id) + 1) }; ReadChannel(c, r); _channels.Add(c); SendChannelList(); } break;
+            case Msg.ChannelCreate:           CreateChannel(s, r); break;
             case Msg.ChannelUpdate:           UpdateChannel(s, r); break;
             case Msg.ChannelDelete:           DeleteChannel(s, r.U16()); break;
             case Msg.ChannelReorder:          Reorder(s, r); break;
@@ -128,8 +129,9 @@ public sealed partial class VoiceServer
     // ── Connect and leave ───────────────────────────────────────────────────────
 
     /// <summary>
-    /// The server key is the server password or a privilege key, which is then redeemed. Every
-    /// refusal is an AuthResponse followed by the close.
+    /// The server key is the server password or a privilege key, which is then redeemed; a key
+    /// that this identity redeemed before lets it in again. Every refusal is an AuthResponse
+    /// followed by the close.
     /// </summary>
     private void Auth(Session s, Body r)
     {
@@ -140,7 +142,8 @@ public sealed partial class VoiceServer
         var res = Err.Ok;
         if (!_running) res = Err.InternalError;
         else if (IsBanned(s.UniqueId) || IsBanned(s.Address.ToString())) res = Err.Banned;
-        else if (_cfg.Password != "" && key != _cfg.Password && !_keys.ContainsKey(key)) res = Err.InvalidPassword;
+        else if (_cfg.Password != "" && key != _cfg.Password && !_keys.ContainsKey(key)
+                 && _redeemed.GetValueOrDefault(key) != s.UniqueId) res = Err.InvalidPassword;
         else if (_sessions.Count >= _cfg.MaxSlots) res = Err.ServerFull;
         if (res != Err.Ok)
         {
@@ -152,7 +155,7 @@ public sealed partial class VoiceServer
 
         s.Id = _nextClientId++;
         if (s.UniqueId != "" && _roles.TryGetValue(s.UniqueId, out var kept)) s.Role = kept;
-        if (_keys.Remove(key, out var k)) Grant(s, k.Role);
+        if (_keys.Remove(key, out var k)) Grant(s, k.Role, key);
         s.ChannelId = DefaultChannel().Id;
         _sessions[s.Id] = s;
         s.Send(new Packet(Msg.AuthResponse).U16((ushort)Err.Ok).U32(s.Id).U8((byte)s.Role));
@@ -200,13 +203,31 @@ public sealed partial class VoiceServer
 
     private IEnumerable<Session> Members(ushort channelId) => _sessions.Values.Where(u => u.ChannelId == channelId);
 
-    /// <summary>The ChannelCreate body, which ChannelUpdate repeats after the channel id.</summary>
+    /// <summary>
+    /// The ChannelCreate body, which ChannelUpdate repeats after the channel id. Sort order 0 keeps
+    /// the channel's place and an empty password keeps its password.
+    /// </summary>
     private static void ReadChannel(Channel c, Body r)
     {
-        c.ParentId = r.U16(); c.Name = r.Str(); c.Description = r.Str(); c.Password = r.Str();
-        c.MaxUsers = r.U16(); c.SortOrder = r.U8(); c.Permanent = r.U8() != 0; c.Type = r.U8();
+        c.ParentId = r.U16(); c.Name = r.Str(); c.Description = r.Str();
+        var password = r.Str(); if (password != "") c.Password = password;
+        c.MaxUsers = r.U16();
+        var sortOrder = r.U8(); if (sortOrder != 0) c.SortOrder = sortOrder;
+        c.Permanent = r.U8() != 0; c.Type = r.U8();
         c.LogMode = r.U8() != 0; c.RequiredRole = (Role)r.U8(); c.WriteRole = (Role)r.U8(); c.ViewRole = (Role)r.U8();
         c.IconUrl = r.Str(); c.BannerUrl = r.Str(); c.TextColor = r.Str();
+    }
+
+    /// <summary>A new channel goes last among its siblings unless it names its sort order.</summary>
+    private void CreateChannel(Session s, Body r)
+    {
+        if (!Need(s, Role.Admin)) return;
+        var c = new Channel { Id = (ushort)(_channels.Max(x => x.Id) + 1) };
+        ReadChannel(c, r);
+        if (c.SortOrder == 0)
+            c.SortOrder = (byte)_channels.Where(x => x.ParentId == c.ParentId).Select(x => x.SortOrder + 1).DefaultIfEmpty(0).Max();
+        _channels.Add(c);
+        SendChannelList();
     }
 
     private void UpdateChannel(Session s, Body r)
@@ -268,7 +289,8 @@ public sealed partial class VoiceServer
             p.Block(new Packet(0).U16(c.Id).U16(c.ParentId).Str(c.Name).Str(c.Description).Bool(c.Password != "")
                 .U16(c.MaxUsers).U32((uint)Members(c.Id).Count()).U8(c.SortOrder).Bool(c.Permanent)
                 .U8((byte)c.RequiredRole).U8(c.Type).Bool(c.LogMode)
-                .Str(c.IconUrl).Str(c.BannerUrl).Str(c.TextColor).U32(c.MessageCount));
+                .Str(c.IconUrl).Str(c.BannerUrl).Str(c.TextColor).U32(c.MessageCount)
+                .U8((byte)c.WriteRole).U8((byte)c.ViewRole));
         return p;
     }
 
@@ -354,11 +376,15 @@ public sealed partial class VoiceServer
         return token;
     }
 
-    /// <summary>The role is kept for the unique id, so it holds on the next connect too.</summary>
-    private void Grant(Session s, Role role)
+    /// <summary>
+    /// The role is kept for the unique id, so it holds on the next connect too, and the used key is
+    /// remembered for that identity.
+    /// </summary>
+    private void Grant(Session s, Role role, string key)
     {
         s.Role = role;
         if (s.UniqueId != "") _roles[s.UniqueId] = role;
+        _redeemed[key] = s.UniqueId;
     }
 
     /// <summary>A key works once.</summary>
@@ -369,7 +395,7 @@ public sealed partial class VoiceServer
             s.Send(new Packet(Msg.PrivilegeKeyResult).Bool(false).Str("Unknown or used key").Bool(false));
             return;
         }
-        Grant(s, k.Role);
+        Grant(s, k.Role, token);
         Broadcast(UserPacket(Msg.UserUpdate, s));
         s.Send(new Packet(Msg.PrivilegeKeyResult).Bool(true).Str($"You are now {k.Role}.").Bool(false));
     }
@@ -477,19 +503,29 @@ public sealed partial class VoiceServer
 
     private static Packet ContentPacket(Channel c) => new Packet(Msg.ChannelContentData).U16(c.Id).Str(c.ContentJson);
 
+    /// <summary>Each post keeps the reactions stored for it; a new post starts with none.</summary>
     private void UpdateContent(Session s, ushort id, string json)
     {
         if (!Need(s, Role.Admin) || FindOrError(s, id) is not { } c) return;
-        c.ContentJson = json;
+        var stored = Posts(Parse(c.ContentJson)).ToList();
+        var root = Parse(json);
+        foreach (var post in Posts(root))
+            post["reactions"] = stored.FirstOrDefault(p => (string?)p["id"] == (string?)post["id"])?["reactions"]?.DeepClone()
+                                ?? new JsonObject();
+        c.ContentJson = root?.ToJsonString() ?? json;
         Broadcast(ContentPacket(c));
     }
+
+    private static JsonNode? Parse(string json) => json == "" ? null : JsonNode.Parse(json);
+
+    private static IEnumerable<JsonNode> Posts(JsonNode? root) => (root?["posts"] as JsonArray)?.OfType<JsonNode>() ?? [];
 
     /// <summary>Toggles the user's id under the emoji of the stored post and sends the new list to all.</summary>
     private void ToggleReaction(Session s, ushort id, string postId, string emoji)
     {
         if (FindOrError(s, id) is not { } c) return;
-        var root = c.ContentJson == "" ? null : JsonNode.Parse(c.ContentJson);
-        var post = (root?["posts"] as JsonArray)?.FirstOrDefault(p => (string?)p?["id"] == postId);
+        var root = Parse(c.ContentJson);
+        var post = Posts(root).FirstOrDefault(p => (string?)p["id"] == postId);
         if (post == null) { Error(s, Err.InternalError, "No such post"); return; }
         var reactions = post["reactions"] as JsonObject ?? (JsonObject)(post["reactions"] = new JsonObject());
         var users = (reactions[emoji] as JsonArray)?.Select(n => (int)n!).ToList() ?? new List<int>();

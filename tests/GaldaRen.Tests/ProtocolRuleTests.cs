@@ -40,7 +40,7 @@ public class ProtocolRuleTests
     [Fact]
     public void A_channel_block_skips_fields_newer_than_the_client_and_the_old_unprefixed_format_still_reads()
     {
-        // Two length-prefixed channels; the first carries a field after messageCount that the client does not know.
+        // Two length-prefixed channels; the first carries a field after viewRole that the client does not know.
         var list = Body(p =>
         {
             foreach (var (id, name, extra) in new[] { ((ushort)7, "Neu", true), ((ushort)8, "Next", false) })
@@ -50,7 +50,7 @@ public class ProtocolRuleTests
                     b.WriteU16(id); b.WriteU16(0); b.WriteStr(name); b.WriteStr("");
                     b.WriteU8(1); b.WriteU16(0); b.WriteU32(2); b.WriteU8(0); b.WriteU8(0); b.WriteU8(0);
                     b.WriteU8((byte)ChannelType.Text); b.WriteU8(0);
-                    if (extra) { b.WriteStr("icon"); b.WriteStr(""); b.WriteStr("#FFFFFF"); b.WriteU32(9); b.WriteU32(0xDEAD); }
+                    if (extra) { b.WriteStr("icon"); b.WriteStr(""); b.WriteStr("#FFFFFF"); b.WriteU32(9); b.WriteU8(3); b.WriteU8(1); b.WriteU32(0xDEAD); }
                 });
                 p.WriteU16((ushort)block.Length);
                 foreach (var x in block) p.WriteU8(x);
@@ -59,7 +59,9 @@ public class ProtocolRuleTests
         var first = ChannelInfo.Deserialise(list);
         var second = ChannelInfo.Deserialise(list);
         Assert.Equal(((ushort)7, "Neu", "icon", 9u), (first.ChannelId, first.Name, first.IconUrl, first.MessageCount));
+        Assert.Equal((UserRole.Admin, UserRole.Member), (first.WriteRole, first.ViewRole));
         Assert.Equal(((ushort)8, "Next", ChannelType.Text, true), (second.ChannelId, second.Name, second.Type, second.HasPassword));
+        Assert.Equal((UserRole.Guest, UserRole.Guest), (second.WriteRole, second.ViewRole));
         Assert.True(list.AtEnd);
 
         var old = ChannelInfo.Deserialise(Body(p =>

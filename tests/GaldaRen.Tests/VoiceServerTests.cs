@@ -17,15 +17,25 @@ public class VoiceServerTests
     private static Task<string> NextError(NetworkClient net) => Next<string>(h => net.OnError += h);
 
     [Fact]
-    public async Task Connect_takes_the_server_password_and_a_wrong_one_is_InvalidPassword()
+    public async Task Connect_takes_the_server_password_or_a_key_this_identity_redeemed_and_a_wrong_one_is_InvalidPassword()
     {
         using var run = new VoiceRun(password: "pw");
-        var alice = await run.Connect("alice", "pw");
+        var alice = await run.Connect("alice", "pw", uniqueId: "alice-id");
         Assert.True(alice.IsConnected);
         Assert.NotEqual(0u, alice.MyClientId);
         Assert.Equal("GaldaRen local server", alice.ServerName);
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => run.Connect("bob", "nope"));
+        Assert.Contains("InvalidPassword", refused.Message);
+
+        // The bookmark keeps the redeemed key as the server key (MainViewModel.SendPrivilegeKey).
+        var accepted = Next<bool>(h => alice.OnPrivilegeKeyResult += (ok, _, _) => h(ok));
+        alice.UsePrivilegeKey(run.Server.AdminKey);
+        Assert.True(await accepted);
+        alice.Disconnect();
+        var again = await run.Connect("alice", run.Server.AdminKey, uniqueId: "alice-id");
+        Assert.Equal(UserRole.Admin, again.MyRole);
+        refused = await Assert.ThrowsAsync<InvalidOperationException>(() => run.Connect("bob", run.Server.AdminKey));
         Assert.Contains("InvalidPassword", refused.Message);
     }
 
@@ -91,20 +101,23 @@ public class VoiceServerTests
         Assert.Contains("PermissionDenied", await refused);
 
         var list = NextList();
-        admin.CreateChannel(0, "Games", "play", password: "pw");
-        var games = (await list).Single(c => c.Name == "Games");
-        Assert.True(games.HasPassword);
+        admin.CreateChannel(0, "Games", "play", password: "pw", writeRole: UserRole.Admin, viewRole: UserRole.Member);
+        var games = (await list).Last();   // a new channel goes last
+        Assert.Equal(("Games", true), (games.Name, games.HasPassword));
+        Assert.Equal((UserRole.Admin, UserRole.Member), (games.WriteRole, games.ViewRole));
 
+        // An edit, as DoEditChannel sends it: sort order 0 and the dialog's empty password box.
         list = NextList();
-        admin.UpdateChannel(games.ChannelId, 0, "Gaming", "play");
-        Assert.Equal("Gaming", (await list).Single(c => c.ChannelId == games.ChannelId).Name);
+        admin.UpdateChannel(games.ChannelId, 0, "Gaming", "play", writeRole: games.WriteRole, viewRole: games.ViewRole);
+        var edited = (await list).Last();
+        Assert.Equal((games.ChannelId, "Gaming", true, UserRole.Admin), (edited.ChannelId, edited.Name, edited.HasPassword, edited.WriteRole));
 
         list = NextList();
         admin.ReorderChannels([games.ChannelId, Lobby, Chat, News, Private]);
         Assert.Equal(games.ChannelId, (await list)[0].ChannelId);
 
         var inside = NextJoin(bob, bob.MyClientId);
-        bob.JoinChannel(games.ChannelId);
+        bob.JoinChannel(games.ChannelId, "pw");
         await inside;
         var back = NextJoin(bob, bob.MyClientId);
         list = NextList();
@@ -412,10 +425,15 @@ public class VoiceServerTests
         Assert.Equal((News, "p1", "👍", 1), (channel, postId, emoji, count));
         Assert.Equal([(int)bob.MyClientId], users);
 
+        // The admin's dashboard saves its snapshot, taken before the reaction: the reaction stays.
+        pushed = Next<ChannelContent>(h => bob.OnChannelContent += (_, c) => h(c));
+        admin.SendChannelContentUpdate(News, new ChannelContent
+            { Description = "Weekly 2", Posts = { new ChannelNewsPost { Id = "p1", Title = "Patch notes" } } });
+        await pushed;
         var loaded = Next<(ushort, ChannelContent)>(h => bob.OnChannelContent += (ch, c) => h((ch, c)));
         bob.RequestChannelContent(News);
         var (loadedChannel, content) = await loaded;
-        Assert.Equal((News, "Weekly"), (loadedChannel, content.Description));
+        Assert.Equal((News, "Weekly 2"), (loadedChannel, content.Description));
         Assert.Equal([(int)bob.MyClientId], content.Posts.Single().Reactions["👍"]);
     }
 
