@@ -11,40 +11,21 @@ namespace GaldaRen.WPF.Views;
 public partial class HomePanel : UserControl
 {
     private readonly HomePanelViewModel _vm = new();
-    private MainViewModel? _main;
 
     public HomePanel()
     {
         InitializeComponent();
         DataContext = _vm;
-        Loaded += (_, _) => HookAccountChanges();
-        // Loads when first shown (LoadAsync loads once per instance); later shows reload only after Refresh.
-        IsVisibleChanged += (_, e) => { if (e.NewValue is true) _ = _vm.LoadAsync(); };
-    }
-
-    /// <summary>Reloads everything, e.g. after a sign-in or sign-out.</summary>
-    public void Refresh() => _ = _vm.LoadAsync(forceRefresh: true);
-
-    /// <summary>
-    /// MainViewModel has no account event: NotifyAccountChanged (called by ProfilePanel after
-    /// sign-in and sign-out) is the only place that raises MyInitials, so that change is the cue.
-    /// </summary>
-    private void HookAccountChanges()
-    {
-        if (_main != null ||
-            Window.GetWindow(this) is not GaldaRen.WPF.MainWindow mw ||
-            mw.DataContext is not MainViewModel vm) return;
-        _main = vm;
-        vm.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(MainViewModel.MyInitials)) Refresh();
-        };
+        // Hiding marks the data stale, so each showing loads afresh: after a session, a sign-in or
+        // a sign-out.
+        IsVisibleChanged += (_, e) => { if (e.NewValue is true) _ = _vm.LoadAsync(); else _vm.Invalidate(); };
     }
 
     private void RecentServer_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement { DataContext: RecentServerItem item } && _main != null)
-            _main.StartConnect(item.Host, (ushort)item.Port, item.Nickname, item.ServerKey);
+        if (sender is FrameworkElement { DataContext: RecentServerItem item } &&
+            Window.GetWindow(this)?.DataContext is MainViewModel main)
+            main.StartConnect(item.Host, (ushort)item.Port, item.Nickname, item.ServerKey);
     }
 
     private void NewsItem_Click(object sender, MouseButtonEventArgs e)

@@ -167,13 +167,16 @@ public partial class ProfilePanel : UserControl
                 System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes)
             return;
 
-        // Clearing the token is what makes IsLoggedIn false for the next Refresh. The stored
-        // account fields are blanked and saved so a restart does not show the old profile.
+        // Clearing the token is what makes IsLoggedIn false for the next Refresh. The socket is
+        // closed, so the next account's sign-in opens its own. The stored account fields are
+        // blanked and saved so a restart does not show the old profile.
         ApiService.Instance.Token = null;
+        _ = WebSocketService.Instance.DisconnectAsync();
         var s = SettingsService.Instance.Current;
         s.AccountUsername = "";
         s.AccountEmail = "";
         s.AccountAvatarUrl = "";
+        s.AccountBannerUrl = "";
         s.AccountBio = "";
         s.AccountCustomStatus = "";
         s.AccountProfileId = "";
@@ -224,6 +227,7 @@ public partial class ProfilePanel : UserControl
         s.AccountUsername = data.User.Username;
         s.AccountEmail = data.User.Email;
         s.AccountAvatarUrl = data.User.AvatarUrl ?? "";
+        s.AccountBannerUrl = data.User.BannerUrl ?? "";
         s.AccountBio = data.User.Bio ?? "";
         s.AccountProfileId = data.User.ProfileId ?? "";
         s.AccountCustomStatus = data.User.CustomStatus ?? "";

@@ -24,6 +24,8 @@ internal sealed class Accounts(CancellationToken stopping)
     private readonly List<Socket> _sockets = [];
     private int _lastId;
 
+    private const string NoLicenceServer = "Licences cannot be read or activated here: there is no licence server.";
+
     public static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 
     public void Map(WebApplication app)
@@ -76,11 +78,7 @@ internal sealed class Accounts(CancellationToken stopping)
             // Fields left out of the body stay as they are.
             if (body.Bio != null) me.Bio = body.Bio;
             if (body.CustomStatus != null) me.CustomStatus = body.CustomStatus;
-            if (body.Status != null)
-            {
-                me.Status = body.Status;
-                foreach (var id in FriendIds(me.Id)) Push(id, Event("status_updated", ("userId", me.Id), ("status", me.Status)));
-            }
+            if (body.Status != null) SetStatus(me, body.Status);
             return Results.Ok();
         }));
 
@@ -180,11 +178,13 @@ internal sealed class Accounts(CancellationToken stopping)
             return Results.Ok();
         }));
 
-        // ── Licences (a licence server: nothing can be activated) ─────────
-        app.MapGet("/api/licenses/me", (HttpContext ctx) => AsUser(ctx, me => Results.Ok(Array.Empty<object>())));
-        app.MapPost("/api/licenses/activate", () => Error(403, "Licences cannot be activated here: there is no licence server."));
+        // ── Licences (a licence server: it always refuses) ────────────────
+        app.MapGet("/api/licenses/me", () => Error(403, NoLicenceServer));
+        app.MapPost("/api/licenses/activate", () => Error(403, NoLicenceServer));
 
         // ── WebSocket: server to client only ──────────────────────────────
+        // The first socket of a user turns a stored "offline" into "online"; closing the last one
+        // sets "offline" again. Friends are told both times.
         app.Map("/ws", async (HttpContext ctx) =>
         {
             User? me;
@@ -193,7 +193,11 @@ internal sealed class Accounts(CancellationToken stopping)
             // Listed before the handshake, so an event raised right after the client's connect
             // waits for the socket instead of being lost.
             var socket = new Socket(me.Id);
-            lock (_gate) _sockets.Add(socket);
+            lock (_gate)
+            {
+                if (me.Status == "offline" && _sockets.All(s => s.UserId != me.Id)) SetStatus(me, "online");
+                _sockets.Add(socket);
+            }
             try
             {
                 using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
@@ -205,7 +209,11 @@ internal sealed class Accounts(CancellationToken stopping)
             catch (Exception) { } // the client went away or the service stops
             finally
             {
-                lock (_gate) _sockets.Remove(socket);
+                lock (_gate)
+                {
+                    _sockets.Remove(socket);
+                    if (_sockets.All(s => s.UserId != me.Id)) SetStatus(me, "offline");
+                }
                 socket.Ws.TrySetCanceled();
             }
         });
@@ -279,6 +287,12 @@ internal sealed class Accounts(CancellationToken stopping)
 
     private Friendship? PendingTo(int userId, int requestId) =>
         _friendships.FirstOrDefault(f => f.Id == requestId && !f.Accepted && f.AddresseeId == userId);
+
+    private void SetStatus(User me, string status)
+    {
+        me.Status = status;
+        foreach (var id in FriendIds(me.Id)) Push(id, Event("status_updated", ("userId", me.Id), ("status", status)));
+    }
 
     private IEnumerable<int> FriendIds(int userId) =>
         _friendships.Where(f => f.Accepted && f.Involves(userId)).Select(f => f.Other(userId)).ToList();

@@ -82,7 +82,7 @@ public class WebServiceTests
     }
 
     [Fact]
-    public async Task A_friend_request_reaches_the_addressee_live_and_accepting_makes_both_friends()
+    public async Task A_friend_request_reaches_the_addressee_live_and_accepting_makes_both_friends_online_while_their_socket_is_open()
     {
         var carl = await SignUpAsync("carl");
         var dora = await SignUpAsync("dora");
@@ -101,9 +101,11 @@ public class WebServiceTests
             Api.Token = dora.Token;
             Assert.Equal(request, (await Api.GetPendingRequestsAsync()).Data!.Single());
             Assert.True((await Api.AcceptFriendRequestAsync(request.RequestId)).IsOk);
-            Assert.Equal(carl.User.Id, (await Api.GetFriendsAsync()).Data!.Single().Id);
+            var friend = (await Api.GetFriendsAsync()).Data!.Single();
+            Assert.Equal((carl.User.Id, "offline"), (friend.Id, friend.Status));
             Api.Token = carl.Token;
-            Assert.Equal(dora.User.Id, (await Api.GetFriendsAsync()).Data!.Single().Id);
+            friend = (await Api.GetFriendsAsync()).Data!.Single();
+            Assert.Equal((dora.User.Id, "online"), (friend.Id, friend.Status));   // dora's socket is open
         }
         finally { WebSocketService.Instance.FriendRequestReceived -= onRequest; }
     }
@@ -157,13 +159,13 @@ public class WebServiceTests
     }
 
     [Fact]
-    public async Task Licence_activation_is_refused_and_no_licence_is_listed()
+    public async Task Licence_activation_and_the_licence_list_are_refused()
     {
         await SignUpAsync("gina");
         var activation = await Api.ActivateLicenseAsync("XXXX-XXXX-XXXX");
         Assert.False(activation.IsOk);
         Assert.Contains("licence", activation.Error, StringComparison.OrdinalIgnoreCase);
-        Assert.Empty((await Api.GetLicensesAsync()).Data!);
+        Assert.False((await Api.GetLicensesAsync()).IsOk);
     }
 
     [Fact]
