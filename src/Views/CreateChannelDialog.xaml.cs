@@ -34,7 +34,7 @@ public partial class CreateChannelDialog : Window
     public CreateChannelDialog()
     {
         InitializeComponent();
-        WindowHelper.EnableRoundedCorners(this); // eigener DropShadow-Border im XAML
+        WindowHelper.EnableRoundedCorners(this);
         _isEdit = false;
         BuildColorSwatches();
         SelectBaseType(ChannelType.Voice);

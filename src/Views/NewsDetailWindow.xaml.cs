@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media.Imaging;
 using GaldaRen.WPF.Services;
 
 namespace GaldaRen.WPF.Views;
@@ -15,9 +14,6 @@ public partial class NewsDetailWindow : Window
         InitializeComponent();
         Helpers.WindowHelper.EnableRoundedCorners(this);
         DataContext = article;
-        // A missing or broken image URL leaves the image out.
-        try { ArticleImage.Source = new BitmapImage(new Uri(article.ImageUrl)); }
-        catch { ArticleImage.Visibility = Visibility.Collapsed; }
     }
 
     private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)

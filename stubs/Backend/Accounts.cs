@@ -1,4 +1,4 @@
-// Stand-in for GaldaRen's account backend: accounts with hashed passwords and bearer tokens, the
+// Stand-in for GaldaRen's account backend: accounts with passwords and bearer tokens, the
 // profile with avatar and banner files, friends and direct messages, and the WebSocket /ws that
 // pushes their events. All state lives in memory for the life of the process. The licence calls
 // stand for a licence server and always refuse; Google sign-in stands for a sign-in service and
@@ -43,7 +43,7 @@ internal sealed class Accounts(CancellationToken stopping)
                 if (_users.Values.Any(u => u.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                     return Error(409, "This email is already registered.");
                 var user = new User { Id = ++_lastId, Username = name, Email = email, ProfileId = RandomNumberGenerator.GetHexString(8, true) };
-                SetPassword(user, password);
+                user.Password = password;
                 _users[user.Id] = user;
                 return Results.Ok(NewSession(user));
             }
@@ -66,7 +66,7 @@ internal sealed class Accounts(CancellationToken stopping)
         {
             if (!PasswordMatches(me, body.CurrentPassword)) return Error(403, "The current password is wrong.");
             if (string.IsNullOrEmpty(body.NewPassword)) return Error(400, "The new password is empty.");
-            SetPassword(me, body.NewPassword);
+            me.Password = body.NewPassword;
             return Results.Ok();
         }));
 
@@ -271,17 +271,7 @@ internal sealed class Accounts(CancellationToken stopping)
         return new Message(d.Id, d.SenderId, d.ReceiverId, d.Content, d.CreatedAt, sender.Username, sender.AvatarUrl ?? "");
     }
 
-    private static void SetPassword(User user, string password)
-    {
-        user.Salt = RandomNumberGenerator.GetBytes(16);
-        user.Hash = Hash(password, user.Salt);
-    }
-
-    private static bool PasswordMatches(User user, string? password) =>
-        password != null && CryptographicOperations.FixedTimeEquals(Hash(password, user.Salt), user.Hash);
-
-    private static byte[] Hash(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+    private static bool PasswordMatches(User user, string? password) => password == user.Password;
 
     private Friendship? Between(int a, int b) => _friendships.FirstOrDefault(f => f.Involves(a) && f.Involves(b));
 
@@ -316,9 +306,8 @@ internal sealed class Accounts(CancellationToken stopping)
     private sealed class User
     {
         public int Id;
-        public string Username = "", Email = "", ProfileId = "", Status = "offline";
+        public string Username = "", Email = "", ProfileId = "", Status = "offline", Password = "";
         public string? AvatarUrl, BannerUrl, Bio, CustomStatus;
-        public byte[] Salt = [], Hash = [];
     }
 
     private sealed class Friendship

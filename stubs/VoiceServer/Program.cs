@@ -1,7 +1,7 @@
 // stubs/VoiceServer: the replacement voice server for local runs and tests (not a product server).
 // It serves the server side of shared/voice-protocol.md in memory on 127.0.0.1: TCP on --port (default 9987),
 // UDP voice on 9988. Start: dotnet run --project stubs/VoiceServer -- [--port N] [--name NAME]
-// [--password PW] [--config FILE]; without --config it reads voiceserver.json beside the program.
+// [--password PW] [--config FILE]; without --config it starts with ServerConfig's defaults.
 using GaldaRen.Stubs.Voice;
 
 var cfg = ServerConfig.Load(args, out int port);

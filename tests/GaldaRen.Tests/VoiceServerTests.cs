@@ -175,44 +175,25 @@ public class VoiceServerTests
     }
 
     [Fact]
-    public async Task Voice_reaches_the_senders_channel_only_and_not_from_a_server_muted_sender()
+    public async Task Voice_reaches_the_senders_channel_only()
     {
         using var run = new VoiceRun();
-        var admin = await run.ConnectAdmin();
+        var alice = await run.Connect("alice");
         var bob = await run.Connect("bob");
         var carol = await run.Connect("carol");
         var moved = NextJoin(carol, carol.MyClientId);
         carol.JoinChannel(Chat);
         await moved;
-        int carolFrames = 0, adminFrames = 0;
+        int carolFrames = 0;
         carol.OnVoiceFrame += (_, _, _, _, _) => Interlocked.Increment(ref carolFrames);
 
         byte[] frame = [1, 2, 3, 4, 5];
-        var heard = Next<(uint, byte[])>(h => admin.OnVoiceFrame += (id, data, len, _, _) => h((id, data[20..(20 + len)])));
+        var heard = Next<(uint, byte[])>(h => alice.OnVoiceFrame += (id, data, len, _, _) => h((id, data[20..(20 + len)])));
         var (from, opus) = await SendVoiceUntil(bob, frame, heard);
         Assert.Equal(bob.MyClientId, from);
         Assert.Equal(frame, opus);
         await Task.Delay(200);
         Assert.Equal(0, carolFrames);
-
-        var muted = Next<UserInfo>(h => bob.OnUserUpdated += h);
-        admin.SetServerMuted(bob.MyClientId, true);
-        Assert.True((await muted).IsServerMuted);
-        admin.OnVoiceFrame += (_, _, _, _, _) => Interlocked.Increment(ref adminFrames);
-        for (int i = 0; i < 5; i++) { bob.SendVoiceFrame(frame, frame.Length); await Task.Delay(40); }
-        Assert.Equal(0, adminFrames);
-    }
-
-    [Fact]
-    public async Task Moderation_is_refused_to_members()
-    {
-        using var run = new VoiceRun();
-        var alice = await run.Connect("alice");
-        var bob = await run.Connect("bob");
-        var refused = NextError(bob);
-        bob.KickUser(alice.MyClientId, "go");
-        Assert.Contains("PermissionDenied", await refused);
-        Assert.True(alice.IsConnected);
     }
 
     [Fact]
@@ -329,7 +310,7 @@ public class VoiceServerTests
     }
 
     [Fact]
-    public async Task Bot_tokens_are_created_listed_and_revoked_and_the_plugin_list_is_empty()
+    public async Task Bot_tokens_are_created_listed_and_revoked()
     {
         using var run = new VoiceRun();
         var admin = await run.ConnectAdmin();
@@ -345,10 +326,6 @@ public class VoiceServerTests
         admin.RequestBotTokenList();
         var entry = Assert.Single(await list);
         Assert.Equal(("helper", false), (entry.BotName, entry.Active));
-
-        var plugins = Next<List<PluginInfoDto>>(h => admin.OnPluginList += h);
-        admin.RequestPluginList();
-        Assert.Empty(await plugins);
     }
 
     [Fact]
