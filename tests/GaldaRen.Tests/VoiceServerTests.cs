@@ -16,6 +16,18 @@ public class VoiceServerTests
 
     private static Task<string> NextError(NetworkClient net) => Next<string>(h => net.OnError += h);
 
+    /// <summary>Connects alice, bob and carol, and moves carol from the Lobby to Chat.</summary>
+    private static async Task<(NetworkClient, NetworkClient, NetworkClient)> ThreeWithCarolInChat(VoiceRun run)
+    {
+        var alice = await run.Connect("alice");
+        var bob = await run.Connect("bob");
+        var carol = await run.Connect("carol");
+        var moved = NextJoin(carol, carol.MyClientId);
+        carol.JoinChannel(Chat);
+        await moved;
+        return (alice, bob, carol);
+    }
+
     [Fact]
     public async Task Connect_takes_the_server_password_or_a_key_this_identity_redeemed_and_a_wrong_one_is_InvalidPassword()
     {
@@ -130,12 +142,7 @@ public class VoiceServerTests
     public async Task Chat_reaches_the_senders_channel_with_its_id_and_only_the_sender_or_a_mod_deletes_it()
     {
         using var run = new VoiceRun();
-        var alice = await run.Connect("alice");
-        var bob = await run.Connect("bob");
-        var carol = await run.Connect("carol");
-        var moved = NextJoin(carol, carol.MyClientId);
-        carol.JoinChannel(Chat);
-        await moved;
+        var (alice, bob, carol) = await ThreeWithCarolInChat(run);
 
         int carolChats = 0;
         carol.OnChatMessage += (_, _, _, _, _) => Interlocked.Increment(ref carolChats);
@@ -178,12 +185,7 @@ public class VoiceServerTests
     public async Task Voice_reaches_the_senders_channel_only()
     {
         using var run = new VoiceRun();
-        var alice = await run.Connect("alice");
-        var bob = await run.Connect("bob");
-        var carol = await run.Connect("carol");
-        var moved = NextJoin(carol, carol.MyClientId);
-        carol.JoinChannel(Chat);
-        await moved;
+        var (alice, bob, carol) = await ThreeWithCarolInChat(run);
         int carolFrames = 0;
         carol.OnVoiceFrame += (_, _, _, _, _) => Interlocked.Increment(ref carolFrames);
 
