@@ -196,22 +196,24 @@ public partial class CreateChannelDialog : Window
 
         try
         {
-            // _bannerData is assigned before decoding, so a file that fails to decode still stays
-            // set as banner data even though the warning is shown and no preview appears.
-            _bannerData = File.ReadAllBytes(ofd.FileName);
+            // The banner data and extension are replaced only once the file has decoded, so a file
+            // that fails keeps any earlier banner.
+            var data = File.ReadAllBytes(ofd.FileName);
             var ext = Path.GetExtension(ofd.FileName).TrimStart('.').ToLower();
-            // "jpg" is normalised to "jpeg" so both extensions produce one value; other extensions
-            // pass through lowercased. An extensionless file gives an empty string.
-            _bannerExt = ext == "jpg" ? "jpeg" : ext;
 
             var bmp = new BitmapImage();
             bmp.BeginInit();
             // OnLoad decodes the whole stream during EndInit, and Freeze makes the bitmap
             // immutable; the stream itself is not disposed here.
-            bmp.StreamSource = new MemoryStream(_bannerData);
+            bmp.StreamSource = new MemoryStream(data);
             bmp.CacheOption  = BitmapCacheOption.OnLoad;
             bmp.EndInit();
             bmp.Freeze();
+
+            _bannerData = data;
+            // "jpg" is normalised to "jpeg" so both extensions produce one value; other extensions
+            // pass through lowercased. An extensionless file gives an empty string.
+            _bannerExt = ext == "jpg" ? "jpeg" : ext;
 
             BannerPreviewImage.Source        = bmp;
             BannerPreviewBorder.Visibility   = Visibility.Visible;

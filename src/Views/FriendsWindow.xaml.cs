@@ -295,6 +295,10 @@ namespace GaldaRen.WPF.Views
             if (result.IsOk && result.Data != null)
                 Dispatcher.Invoke(() =>
                 {
+                    // A conversation opened meanwhile keeps its own messages; live messages that
+                    // arrived while loading are in the loaded list too, so they are cleared first.
+                    if (_activeDmUserId != userId) return;
+                    DmMsgs.Clear();
                     foreach (var m in result.Data)
                         DmMsgs.Add(MakeBubble(m));
                     DmScroll.ScrollToBottom();

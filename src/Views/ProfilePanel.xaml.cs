@@ -60,7 +60,8 @@ public partial class ProfilePanel : UserControl
 
     private void Login_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) _ = DoLoginAsync();
+        // A disabled login button means a login is running; Enter then starts no second one.
+        if (e.Key == Key.Enter && LoginBtn.IsEnabled) _ = DoLoginAsync();
     }
 
     private async System.Threading.Tasks.Task DoLoginAsync()

@@ -251,6 +251,8 @@ namespace GaldaRen.WPF.Views
                 foreach (var child in span.Inlines) sb.Append(InlineToMarkdown(child));
                 return sb.ToString();
             }
+            // Shift+Enter inserts a LineBreak, which ends the line as a new paragraph does.
+            if (inline is LineBreak) return Environment.NewLine;
             return "";
         }
     }

@@ -147,9 +147,10 @@ public sealed class AudioGraphControl : FrameworkElement
         {
             var lastValText = MakeText($"{values[^1]:F0}", LineColor, 9);
             // Keeps the value text inside the control: shifted left near the right edge and
-            // clamped vertically to 1 px from top and bottom.
+            // clamped vertically to 1 px from top and bottom; a control lower than the text keeps
+            // it 1 px from the top.
             dc.DrawText(lastValText, new Point(Math.Min(last.X + 5, w - lastValText.Width - 2),
-                Math.Clamp(last.Y - lastValText.Height / 2, 1, h - lastValText.Height - 1)));
+                Math.Clamp(last.Y - lastValText.Height / 2, 1, Math.Max(1, h - lastValText.Height - 1))));
         }
 
         var gridPen = new Pen(new SolidColorBrush(Color.FromArgb(30, 255, 255, 255)), 1)
@@ -246,9 +247,7 @@ public sealed class WaveformControl : FrameworkElement
         var gridPen = new Pen(new SolidColorBrush(Color.FromArgb(30, 255, 255, 255)), 1);
         dc.DrawLine(gridPen, new Point(0, midY), new Point(w, midY));
 
-        // The first sample is not clamped like the rest, so a value outside -1..1 can place the
-        // start outside the control.
-        var lineFigure = new PathFigure { StartPoint = new Point(0, midY - values[0] * midY) };
+        var lineFigure = new PathFigure { StartPoint = new Point(0, midY - Math.Clamp(values[0], -1, 1) * midY) };
         for (int i = 1; i < values.Count; i++)
         {
             double x = i * stepX;
@@ -266,7 +265,7 @@ public sealed class WaveformControl : FrameworkElement
 
         // The fill is drawn after the line, so its translucent tint lies over the stroke.
         var fillFigure = new PathFigure { StartPoint = new Point(0, midY) };
-        fillFigure.Segments.Add(new LineSegment(new Point(0, midY - values[0] * midY), false));
+        fillFigure.Segments.Add(new LineSegment(new Point(0, midY - Math.Clamp(values[0], -1, 1) * midY), false));
         for (int i = 1; i < values.Count; i++)
         {
             double x = i * stepX;
