@@ -195,8 +195,13 @@ public sealed partial class AudioEngine : IDisposable
 
     public void StartCapture()
     {
+        // A caller other than the monitor now relies on the running capture, so StopMicMonitor
+        // leaves it running.
         if (_capturing)
+        {
+            _captureStartedForMonitor = false;
             return;
+        }
         // The flag is set before the device opens, so a second StartCapture during start-up
         // returns early; a failed start clears it again.
         _capturing = true;
@@ -214,6 +219,8 @@ public sealed partial class AudioEngine : IDisposable
         catch
         {
             _capturing = false;
+            try { _capture?.Dispose(); } catch { }
+            _capture = null;
         }
     }
 
@@ -492,6 +499,7 @@ public sealed partial class AudioEngine : IDisposable
         }
         catch
         {
+            try { _monitorOut?.Dispose(); } catch { }
             _monitorBuf = null;
             _monitorOut = null;
             return;

@@ -114,7 +114,9 @@ public sealed class NetworkClient : IDisposable
         // and its finally block sees the cancellation and raises no OnDisconnect.
         _cts.Cancel();
         _cts = new();
-        _ = Task.Run(() => ConnectWorker(host, port, _cts.Token));
+        // The token is taken now, so a worker that starts after a later ConnectAsync keeps its own.
+        var ct = _cts.Token;
+        _ = Task.Run(() => ConnectWorker(host, port, ct));
     }
 
     /// <summary>
@@ -192,6 +194,9 @@ public sealed class NetworkClient : IDisposable
     private async Task RecvLoop(CancellationToken ct)
     {
         var chunk = new byte[8192];
+        // Bytes left by a connection that ended mid-packet or out of step belong to no packet of
+        // this one.
+        _recvBuf.Clear();
         while (!ct.IsCancellationRequested && _stream != null)
         {
             int n;
@@ -1035,7 +1040,10 @@ public sealed class NetworkClient : IDisposable
 
     public void SendVoiceFrame(byte[] opusData, int length)
     {
-        if (_udp == null || _udpServer == null) return;
+        // Read once, as the connection may close and clear the fields while a frame is built.
+        var udp = _udp;
+        var udpServer = _udpServer;
+        if (udp == null || udpServer == null) return;
 
         // The Opus bytes start at offset 20. For example, a 60-byte frame becomes an 80-byte
         // datagram.
@@ -1059,7 +1067,8 @@ public sealed class NetworkClient : IDisposable
         ushort len = (ushort)length;
         p[18]=(byte)len; p[19]=(byte)(len>>8);
         Array.Copy(opusData, 0, p, 20, length);
-        _udp.SendAsync(p, 20 + length, _udpServer);
+        // A socket disposed by the closing connection drops the frame.
+        try { udp.SendAsync(p, 20 + length, udpServer); } catch (ObjectDisposedException) { }
     }
 
     // ============================================================

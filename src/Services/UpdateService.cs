@@ -64,7 +64,8 @@ public sealed class UpdateService
                 manifest.DownloadUrl,
                 manifest.Changelog);
         }
-        catch (OperationCanceledException) { return UpdateCheckResult.Error("Update check cancelled."); }
+        // Only the caller's token counts as a cancellation; the client's 10 s timeout is an error.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return UpdateCheckResult.Error("Update check cancelled."); }
         catch (Exception ex)               { return UpdateCheckResult.Error(ex.Message); }
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -41,8 +42,8 @@ public sealed class WebSocketService
     public bool IsConnected => _ws?.State == WebSocketState.Open;
 
     /// <summary>
-    /// Returns without error when there is no token or the connect throws. A failed connect is not
-    /// retried from here.
+    /// Returns without error when there is no token or the connect throws. A failed connect is
+    /// retried only when the receive loop made it after a dropped connection.
     /// </summary>
     public async Task ConnectAsync()
     {
@@ -54,6 +55,8 @@ public sealed class WebSocketService
         // its token makes it exit instead of reading from that socket.
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
+        // The socket replaced here is closed or failed to connect; its handle is released.
+        _ws?.Dispose();
         _ws  = new ClientWebSocket();
 
         try
@@ -86,14 +89,16 @@ public sealed class WebSocketService
     private async Task ReceiveLoopAsync(CancellationToken ct)
     {
         var buffer = new byte[1024 * 8];
-        var sb     = new StringBuilder();
+        // A message's bytes are decoded once it is whole, so a character split across two chunks
+        // stays intact.
+        var message = new MemoryStream();
         bool shouldReconnect = false;
 
         try
         {
             while (!ct.IsCancellationRequested && _ws?.State == WebSocketState.Open)
             {
-                sb.Clear();
+                message.SetLength(0);
                 WebSocketReceiveResult result;
                 do
                 {
@@ -104,22 +109,26 @@ public sealed class WebSocketService
                         // Server closed the connection
                         return;
                     }
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    message.Write(buffer, 0, result.Count);
                 }
                 while (!result.EndOfMessage);
 
-                HandleMessage(sb.ToString());
+                HandleMessage(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
             }
         }
         catch (OperationCanceledException) { }
         catch { shouldReconnect = true; }
 
-        // Brief pause to avoid a tight reconnect loop, then retry
-        if (shouldReconnect && !ct.IsCancellationRequested)
+        // Brief pause to avoid a tight reconnect loop, then retry until the socket is open again or
+        // the user is signed out. A failed attempt leaves its own token in _cts, which
+        // DisconnectAsync cancels.
+        while (shouldReconnect && !ct.IsCancellationRequested)
         {
             await Task.Delay(3_000, ct).ConfigureAwait(false);
             // Does nothing if another caller has already reopened the socket.
             await ConnectAsync().ConfigureAwait(false);
+            shouldReconnect = !IsConnected && !string.IsNullOrEmpty(ApiService.Instance.Token);
+            ct = _cts?.Token ?? ct;
         }
     }
 

@@ -5,6 +5,7 @@
 // refuses too.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -12,8 +13,11 @@ namespace GaldaRen.Backend;
 
 internal sealed class Accounts(CancellationToken stopping)
 {
-    /// <summary>The same snake_case naming as the HTTP responses, for the data file and pushed events.</summary>
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    /// <summary>
+    /// The same snake_case naming as the HTTP responses, for the data file and pushed events; text
+    /// goes out as UTF-8, not as \u escapes.
+    /// </summary>
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly object _gate = new();
     private readonly Dictionary<int, User> _users = [];

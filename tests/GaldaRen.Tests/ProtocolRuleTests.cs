@@ -64,6 +64,10 @@ public class ProtocolRuleTests
         Assert.Equal((UserRole.Guest, UserRole.Guest), (second.WriteRole, second.ViewRole));
         Assert.True(list.AtEnd);
 
+        var slice = new PacketReader([9, 1, 0, 5], 1, 2);
+        Assert.Equal((2, (ushort)1, 0), (slice.Remaining, slice.ReadU16(), slice.ReadU8()));
+        Assert.True(slice.AtEnd);
+
         var old = ChannelInfo.Deserialise(Body(p =>
         {
             p.WriteU16(3); p.WriteU16(0); p.WriteStr("Alt"); p.WriteStr("");
@@ -74,19 +78,20 @@ public class ProtocolRuleTests
     }
 
     [Fact]
-    public async Task A_wrong_magic_or_a_body_over_4_MiB_ends_the_connection()
+    public async Task A_wrong_magic_or_a_body_over_4_MiB_ends_the_connection_and_the_next_connect_starts_clean()
     {
         var wrongMagic = new PacketBuilder(MessageType.ChatMessage).Finalise();
         wrongMagic[0] ^= 0xFF;
         var tooLong = new PacketBuilder(MessageType.ChatMessage).Finalise();
         BinaryPrimitives.WriteUInt32LittleEndian(tooLong.AsSpan(7), Protocol.MaxPacket + 1);
 
+        // One client for both: the second connect reads no bytes the first connection left unread.
+        using var net = new NetworkClient();
         foreach (var bad in new[] { wrongMagic, tooLong })
         {
             // A loopback peer that answers the handshake as a server does, then sends the bad header.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            using var net = new NetworkClient();
             var connected = VoiceRun.Next<bool>(h => net.OnConnect += (ok, _) => h(ok));
             var closed = VoiceRun.Next<string>(h => net.OnDisconnect += h);
             net.ConnectAsync("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, "alice", "");

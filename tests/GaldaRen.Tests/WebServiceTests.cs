@@ -132,6 +132,15 @@ public class WebServiceTests
             Assert.Equal(sent.Data, (await Api.GetMessagesAsync(emil.User.Id)).Data!.Single());
             Assert.True((await Api.MarkDmsReadAsync(emil.User.Id)).IsOk);
             Assert.Equal(0, (await Api.GetConversationsAsync()).Data!.Single().UnreadCount);
+
+            // Over 8 KB of three-byte characters: the socket's chunks split some of them.
+            Api.Token = emil.Token;
+            foreach (var text in new[] { "", "a", "ab" }.Select(lead => lead + new string('€', 3000)))
+            {
+                live = new TaskCompletionSource<DmMessage>();
+                Assert.True((await Api.SendDmAsync(fina.User.Id, text)).IsOk);
+                Assert.Equal(text, (await live.Task.WaitAsync(Wait)).Content);
+            }
         }
         finally { WebSocketService.Instance.DmReceived -= onDm; }
     }
