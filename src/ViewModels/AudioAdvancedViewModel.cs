@@ -52,6 +52,7 @@ public sealed class AudioAdvancedViewModel : ViewModelBase
         // does not reload its values.
         if (!Set(ref _activePreset, value)) return;
         OnPropertyChanged(nameof(IsCustom));
+        OnPropertyChanged(nameof(ManualPanelVisible));
         if (value != AudioPreset.Custom)
         {
             var cfg = AudioPresets.Get(value);

@@ -312,7 +312,6 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
     public void LoadContent(ushort channelId, string channelName, ChannelContent content,
                              uint myClientId, bool isAdmin)
     {
-        _channelId = channelId;
         _myClientId = myClientId;
         // A shallow clone keeps the snapshot separate from the passed object's top-level fields,
         // while nested lists may still be shared.
@@ -415,6 +414,8 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
             Description    = _lastContent.Description;
             BannerOffsetY  = _lastContent.BannerOffsetY;
             ContentMode = _lastContent.ContentMode;
+            // Added, deleted and edited posts go back to the snapshot's posts and texts.
+            LoadContent(_channelId, ChannelName, _lastContent, _myClientId, IsAdmin);
         }
     }
 
@@ -436,7 +437,9 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
             Body       = p.Body.Trim(),
             AuthorName = p.AuthorName,
             AuthorId   = _myClientId,
-            Timestamp  = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            // A post keeps its date; only one added in this edit is dated now.
+            Timestamp  = _lastContent.Posts.FirstOrDefault(x => x.Id == p.PostId)?.Timestamp
+                         ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
             Reactions  = _lastContent.Posts.FirstOrDefault(x => x.Id == p.PostId)?.Reactions
                          ?? new(),
         }).ToList();

@@ -32,6 +32,16 @@ public sealed class ChannelNodeViewModel : TreeNodeViewModel
             OnPropertyChanged(nameof(TextColor));
             OnPropertyChanged(nameof(TextColorBrush));
             OnPropertyChanged(nameof(HasCustomTextColor));
+            OnPropertyChanged(nameof(ChannelId));
+            OnPropertyChanged(nameof(ParentId));
+            OnPropertyChanged(nameof(SortOrder));
+            OnPropertyChanged(nameof(IsLogChannel));
+            OnPropertyChanged(nameof(MessageCount));
+            OnPropertyChanged(nameof(DevTooltip));
+            OnPropertyChanged(nameof(IsVoiceChannel));
+            OnPropertyChanged(nameof(IsTextChannel));
+            OnPropertyChanged(nameof(IsNewsChannel));
+            OnPropertyChanged(nameof(ChannelTypeLabel));
         }
     }
     public ushort ChannelId  => _info.ChannelId;

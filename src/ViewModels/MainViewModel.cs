@@ -706,6 +706,8 @@ namespace GaldaRen.WPF.ViewModels
                 TextChannels.Clear();
                 VoiceChannels.Clear();
                 Users.Clear();
+                _channelCache = new();
+                _userCache    = new();
                 _channelMessages.Clear();
                 _currentChatChannelId = 0;
                 CurrentChannelId      = 0;
@@ -1190,6 +1192,8 @@ namespace GaldaRen.WPF.ViewModels
             TextChannels.Clear();
             VoiceChannels.Clear();
             Users.Clear();
+            _channelCache = new();
+            _userCache    = new();
             _channelMessages.Clear();
             _currentChatChannelId = 0;
             CurrentChannelId      = 0;

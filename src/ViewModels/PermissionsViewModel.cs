@@ -329,21 +329,26 @@ public sealed class PermissionsViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(NewGroupName)) return;
         _net?.CreateServerGroup(NewGroupName, NewGroupPriority, "#5A7090");
         // The local id is the current maximum plus 1, or 100 when the list is empty. For example,
-        // defaults 1–5 give 6. The server is asked to create the group, but this id is not taken
-        // from its answer.
+        // defaults 1–5 give 6. Online, the group list requested below replaces it with the
+        // server's group and id.
         long id = Groups.Count == 0 ? 100 : Groups.Max(g => g.Id) + 1;
         Groups.Add(new GroupListItem { Id = id, Name = NewGroupName, Priority = NewGroupPriority });
         _groupPerms[id] = new bool[Permissions.Count]; // all false
         PersistGroupsToSettings();
         Status = "Gruppe '" + NewGroupName + "' erstellt.";
         NewGroupName = "";
+        _net?.RequestGroupList();
     }
 
     private void OnRenameGroup()
     {
         if (SelectedGroup is null || string.IsNullOrWhiteSpace(NewGroupName)) return;
-        // The bitmask is sent as 0 here, not built from the group's rows.
-        _net?.UpdateServerGroup((uint)SelectedGroup.Id, NewGroupName, SelectedGroup.Priority, SelectedGroup.Color, 0);
+        // The bitmask is built from the group's rows as in OnSave, so the rename keeps its
+        // permissions on the server.
+        uint bits = 0;
+        for (int i = 0; i < Permissions.Count && i < 32; i++)
+            if (Permissions[i].Granted) bits |= 1u << i;
+        _net?.UpdateServerGroup((uint)SelectedGroup.Id, NewGroupName, SelectedGroup.Priority, SelectedGroup.Color, bits);
         int idx = Groups.IndexOf(SelectedGroup);
         if (idx >= 0)
         {

@@ -30,6 +30,7 @@ namespace GaldaRen.WPF.ViewModels
         private string _notifyChannelId = "0";
         private string _defaultChannelId = "0";
         private string _welcomeMessage = "";
+        private readonly int _accentColor;
 
         public string Name
         {
@@ -190,6 +191,7 @@ namespace GaldaRen.WPF.ViewModels
             _notifyChannelId  = initial.NotifyChannelId.ToString();
             _defaultChannelId = initial.DefaultChannelId.ToString();
             _welcomeMessage   = initial.WelcomeMessage;
+            _accentColor      = initial.AccentColor;
             _net              = net;
 
             // Загружаем значки из конфига
@@ -242,7 +244,7 @@ namespace GaldaRen.WPF.ViewModels
                 Description      = Description.Trim(),
                 IconUrl          = IconUrl.Trim(),
                 BannerUrl        = BannerUrl.Trim(),
-                AccentColor      = 0x3B82F6,
+                AccentColor      = _accentColor,
                 NotifyChannelId  = ushort.TryParse(NotifyChannelIdText.Trim(),  out var ch)  ? ch  : (ushort)0,
                 DefaultChannelId = ushort.TryParse(DefaultChannelIdText.Trim(), out var dch) ? dch : (ushort)0,
                 WelcomeMessage   = WelcomeMessage.Trim(),

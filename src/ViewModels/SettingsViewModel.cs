@@ -69,20 +69,19 @@ public sealed class SettingsViewModel : ViewModelBase
     }
 
     // Volume
-    private float _inputVolume;
+    private float? _inputVolume;
     public float InputVolume
     {
-        // Zero means "not edited", so a user choice of exactly 0 reads back as the stored value
-        // and is saved as that value, not as 0. The same rule applies to every numeric property
-        // below.
-        get => _inputVolume != 0 ? _inputVolume : _s.InputVolume;
+        // Null means "not edited", so a user choice of exactly 0 is kept and saved as 0. The same
+        // rule applies to every numeric property below.
+        get => _inputVolume ?? _s.InputVolume;
         set => Set(ref _inputVolume, value);
     }
 
-    private float _outputVolume;
+    private float? _outputVolume;
     public float OutputVolume
     {
-        get => _outputVolume != 0 ? _outputVolume : _s.OutputVolume;
+        get => _outputVolume ?? _s.OutputVolume;
         set => Set(ref _outputVolume, value);
     }
 
@@ -129,17 +128,17 @@ public sealed class SettingsViewModel : ViewModelBase
     public string MicTestLabel => IsMicTesting ? "Stop Test" : "Test Mic";
 
     // Voice Activity
-    private float _vatThreshold;
+    private float? _vatThreshold;
     public float VoiceActivationThreshold
     {
-        get => _vatThreshold != 0 ? _vatThreshold : _s.VoiceActivationThreshold;
+        get => _vatThreshold ?? _s.VoiceActivationThreshold;
         set => Set(ref _vatThreshold, value);
     }
 
-    private int _vatHoldTime;
+    private int? _vatHoldTime;
     public int VoiceActivationHoldTimeMs
     {
-        get => _vatHoldTime != 0 ? _vatHoldTime : _s.VoiceActivationHoldTimeMs;
+        get => _vatHoldTime ?? _s.VoiceActivationHoldTimeMs;
         set => Set(ref _vatHoldTime, value);
     }
 
@@ -185,10 +184,10 @@ public sealed class SettingsViewModel : ViewModelBase
     }
     public bool ShowNoiseGateThreshold => NoiseGateEnabled;
 
-    private float _noiseGateThreshold;
+    private float? _noiseGateThreshold;
     public float NoiseGateThreshold
     {
-        get => _noiseGateThreshold != 0 ? _noiseGateThreshold : _s.NoiseGateThreshold;
+        get => _noiseGateThreshold ?? _s.NoiseGateThreshold;
         set => Set(ref _noiseGateThreshold, value);
     }
 
@@ -201,10 +200,10 @@ public sealed class SettingsViewModel : ViewModelBase
     }
     public bool ShowAgcTarget => AgcEnabled;
 
-    private float _agcTarget;
+    private float? _agcTarget;
     public float AgcTarget
     {
-        get => _agcTarget != 0 ? _agcTarget : _s.AgcTarget;
+        get => _agcTarget ?? _s.AgcTarget;
         set => Set(ref _agcTarget, value);
     }
 
@@ -223,15 +222,15 @@ public sealed class SettingsViewModel : ViewModelBase
         set => Set(ref _overlayEnabled, value); 
     }
 
-    private double _overlayOpacity;
+    private double? _overlayOpacity;
     public double OverlayOpacity { 
-        get => _overlayOpacity != 0 ? _overlayOpacity : _s.OverlayOpacity; 
+        get => _overlayOpacity ?? _s.OverlayOpacity; 
         set => Set(ref _overlayOpacity, value); 
     }
 
-    private double _overlayScale;
+    private double? _overlayScale;
     public double OverlayScale { 
-        get => _overlayScale != 0 ? _overlayScale : _s.OverlayScale; 
+        get => _overlayScale ?? _s.OverlayScale; 
         set => Set(ref _overlayScale, value); 
     }
 
@@ -280,8 +279,8 @@ public sealed class SettingsViewModel : ViewModelBase
     private bool? _developerMode;
     public bool DeveloperMode { get => _developerMode ?? _s.DeveloperMode; set => Set(ref _developerMode, value); }
 
-    private double _fontSize;
-    public double FontSizePref { get => _fontSize != 0 ? _fontSize : _s.FontSize; set => Set(ref _fontSize, value); }
+    private double? _fontSize;
+    public double FontSizePref { get => _fontSize ?? _s.FontSize; set => Set(ref _fontSize, value); }
 
     private bool? _compactMode;
     public bool CompactMode { get => _compactMode ?? _s.CompactMode; set => Set(ref _compactMode, value); }

@@ -26,9 +26,8 @@ public sealed class UserNodeViewModel : TreeNodeViewModel
     public string BotDescription => _info.BotDescription;
 
     /// <summary>
-    /// Replaces the whole snapshot and re-raises the dependent properties; properties left out
-    /// here, such as NameColor's self flag or DevTooltip, keep their old bound value until
-    /// something else notifies.
+    /// Replaces the whole snapshot and re-raises every property derived from it, the role badge
+    /// included.
     /// </summary>
     public void Update(UserInfo info)
     {
@@ -39,11 +38,15 @@ public sealed class UserNodeViewModel : TreeNodeViewModel
         OnPropertyChanged(nameof(NameColor));
         OnPropertyChanged(nameof(IsTalking));
         OnPropertyChanged(nameof(IsMuted));
+        OnPropertyChanged(nameof(IsDeafened));
         OnPropertyChanged(nameof(IsServerMuted));
         OnPropertyChanged(nameof(IsBot));
         OnPropertyChanged(nameof(BotDescription));
         OnPropertyChanged(nameof(Activity));
         OnPropertyChanged(nameof(HasActivity));
+        OnPropertyChanged(nameof(ShowRoleBadge));
+        OnPropertyChanged(nameof(DevTooltip));
+        RefreshBadge();
     }
 
     public override string DisplayName

@@ -38,8 +38,8 @@ public sealed class UserViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Copies the snapshot with the new role instead of setting it in place; fields not listed
-    /// here, such as Activity and the talking or mute flags, are not carried over.
+    /// Copies the snapshot with the new role instead of setting it in place; the voice flags and
+    /// the activity are carried over.
     /// </summary>
     public void UpdateRole(UserRole role)
     {
@@ -49,7 +49,7 @@ public sealed class UserViewModel : ViewModelBase
             Nickname  = _info.Nickname, Role       = role,            Flags     = _info.Flags,
             Ping      = _info.Ping,     AvatarUrl  = _info.AvatarUrl,
             Bio       = _info.Bio,      Status     = _info.Status
-            , IsBot = _info.IsBot, BotDescription = _info.BotDescription
+            , IsBot = _info.IsBot, BotDescription = _info.BotDescription, Activity = _info.Activity
         };
         RefreshAll();
     }
@@ -66,8 +66,7 @@ public sealed class UserViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Raised after a full snapshot swap; ShowRoleBadge, RoleBadge brushes, StatusColor and
-    /// AvatarLetter are not in this list.
+    /// Raised after a full snapshot swap.
     /// </summary>
     private void RefreshAll()
     {
@@ -89,6 +88,11 @@ public sealed class UserViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasActivity));
         OnPropertyChanged(nameof(IsBot));
         OnPropertyChanged(nameof(BotDescription));
+        OnPropertyChanged(nameof(ShowRoleBadge));
+        OnPropertyChanged(nameof(RoleBadgeForeground));
+        OnPropertyChanged(nameof(RoleBadgeBackground));
+        OnPropertyChanged(nameof(StatusColor));
+        OnPropertyChanged(nameof(AvatarLetter));
     }
 
     public string  Nickname   => _isSelf ? $"▶ {_info.Nickname}" : _info.Nickname;

@@ -1,5 +1,6 @@
 using GaldaRen.WPF.Models;
 using GaldaRen.WPF.Network;
+using GaldaRen.WPF.ViewModels;
 using static GaldaRen.Tests.VoiceRun;
 
 namespace GaldaRen.Tests;
@@ -414,6 +415,20 @@ public class VoiceServerTests
         var (loadedChannel, content) = await loaded;
         Assert.Equal((News, "Weekly 2"), (loadedChannel, content.Description));
         Assert.Equal([(int)bob.MyClientId], content.Posts.Single().Reactions["👍"]);
+
+        // In the admin's dashboard a cancelled edit brings the loaded posts back, and a save keeps each post's date.
+        var dashboard = new ChannelDashboardViewModel(admin);
+        dashboard.LoadContent(News, "News", new ChannelContent
+            { Posts = { new ChannelNewsPost { Id = "p1", Title = "Patch notes", Timestamp = 1_700_000_000 } } }, admin.MyClientId, isAdmin: true);
+        dashboard.EnterEditCommand.Execute(null);
+        dashboard.Posts[0].Title = "Draft";
+        dashboard.AddPostCommand.Execute(null);
+        dashboard.CancelEditCommand.Execute(null);
+        Assert.Equal("Patch notes", dashboard.Posts.Single().Title);
+        pushed = Next<ChannelContent>(h => bob.OnChannelContent += (_, c) => h(c));
+        dashboard.EnterEditCommand.Execute(null);
+        dashboard.SaveEditCommand.Execute(null);
+        Assert.Equal(1_700_000_000, (await pushed).Posts.Single().Timestamp);
     }
 
     [Fact]
