@@ -407,16 +407,10 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
     {
         // Edit mode is left first, then the displayed values are restored from the snapshot.
         IsEditMode = false;
-        // Restore to last known content
+        // Restore to last known content: LoadContent sets the header, description, offset and
+        // mode, and brings added, deleted and edited posts back to the snapshot's posts and texts.
         if (_lastContent != null)
-        {
-            HeaderImageUrl = _lastContent.HeaderImageUrl;
-            Description    = _lastContent.Description;
-            BannerOffsetY  = _lastContent.BannerOffsetY;
-            ContentMode = _lastContent.ContentMode;
-            // Added, deleted and edited posts go back to the snapshot's posts and texts.
             LoadContent(_channelId, ChannelName, _lastContent, _myClientId, IsAdmin);
-        }
     }
 
     private System.Threading.Tasks.Task SaveEditAsync()
@@ -430,18 +424,20 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
         _lastContent.ContentMode   = ContentMode;
 
         // Sync posts
-        _lastContent.Posts = Posts.Select(p => new ChannelNewsPost
+        _lastContent.Posts = Posts.Select(p =>
         {
-            Id         = p.PostId,
-            Title      = p.Title.Trim(),
-            Body       = p.Body.Trim(),
-            AuthorName = p.AuthorName,
-            AuthorId   = _myClientId,
-            // A post keeps its date; only one added in this edit is dated now.
-            Timestamp  = _lastContent.Posts.FirstOrDefault(x => x.Id == p.PostId)?.Timestamp
-                         ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            Reactions  = _lastContent.Posts.FirstOrDefault(x => x.Id == p.PostId)?.Reactions
-                         ?? new(),
+            var stored = _lastContent.Posts.FirstOrDefault(x => x.Id == p.PostId);
+            return new ChannelNewsPost
+            {
+                Id         = p.PostId,
+                Title      = p.Title.Trim(),
+                Body       = p.Body.Trim(),
+                AuthorName = p.AuthorName,
+                AuthorId   = _myClientId,
+                // A post keeps its date; only one added in this edit is dated now.
+                Timestamp  = stored?.Timestamp ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                Reactions  = stored?.Reactions ?? new(),
+            };
         }).ToList();
 
         HeaderImageUrl = _lastContent.HeaderImageUrl;

@@ -89,8 +89,7 @@ public sealed class UserViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsBot));
         OnPropertyChanged(nameof(BotDescription));
         OnPropertyChanged(nameof(ShowRoleBadge));
-        OnPropertyChanged(nameof(RoleBadgeForeground));
-        OnPropertyChanged(nameof(RoleBadgeBackground));
+        RefreshBadge();
         OnPropertyChanged(nameof(StatusColor));
         OnPropertyChanged(nameof(AvatarLetter));
     }
