@@ -411,11 +411,11 @@ namespace GaldaRen.WPF.Views
         private async void RemoveFriend(FriendVm? friend)
         {
             if (friend == null) return;
-            var dlg = MessageBox.Show(
+            var answer = MessageBox.Show(
                 $"Möchtest du {friend.Username} als Freund entfernen?",
                 "Freund entfernen", MessageBoxButton.YesNo, MessageBoxImage.Question);
             // Anything but "Yes", including closing the dialog, cancels the removal.
-            if (dlg != MessageBoxResult.Yes) return;
+            if (answer != MessageBoxResult.Yes) return;
             var r = await ApiService.Instance.RemoveFriendAsync(friend.Id);
             if (r.IsOk) await LoadFriendsAsync();
         }

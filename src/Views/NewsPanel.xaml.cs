@@ -123,11 +123,11 @@ public partial class NewsPanel : UserControl
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // ── Bild / Platzhalter ─────────────────────────────────────────────────
-        var imgBorder = new Grid { ClipToBounds = true };
+        var imageArea = new Grid { ClipToBounds = true };
 
         if (!string.IsNullOrEmpty(article.ImageUrl))
         {
-            imgBorder.Background = new SolidColorBrush(Color.FromRgb(7, 16, 26));
+            imageArea.Background = new SolidColorBrush(Color.FromRgb(7, 16, 26));
             var img = new Image
             {
                 Stretch = Stretch.UniformToFill
@@ -147,7 +147,7 @@ public partial class NewsPanel : UserControl
                 img.Source = bmp;
             }
             catch { /* fallback: leeres Grid */ }
-            imgBorder.Children.Add(img);
+            imageArea.Children.Add(img);
 
             // Overlay-Verlauf am unteren Rand
             var overlay = new Border
@@ -165,12 +165,12 @@ public partial class NewsPanel : UserControl
             };
             // Added after the image so it draws on top of it. IsHitTestVisible is false so clicks
             // pass through to the card.
-            imgBorder.Children.Add(overlay);
+            imageArea.Children.Add(overlay);
         }
         else
         {
             // Farbverlauf-Platzhalter je Kategorie
-            imgBorder.Background = new LinearGradientBrush(
+            imageArea.Background = new LinearGradientBrush(
                 new GradientStopCollection
                 {
                     new(CategoryColorDark(article.Category), 0.0),
@@ -178,7 +178,7 @@ public partial class NewsPanel : UserControl
                 },
                 new Point(0, 0), new Point(1, 1));
 
-            imgBorder.Children.Add(new TextBlock
+            imageArea.Children.Add(new TextBlock
             {
                 Text                = CategoryIcon(article.Category),
                 FontSize            = 40,
@@ -191,8 +191,8 @@ public partial class NewsPanel : UserControl
         // Pinned-Badge
         if (article.Pinned)
         {
-            // Added last to imgBorder so the badge sits above both the image and the placeholder.
-            imgBorder.Children.Add(new Border
+            // Added last to imageArea so the badge sits above both the image and the placeholder.
+            imageArea.Children.Add(new Border
             {
                 CornerRadius        = new CornerRadius(5),
                 Padding             = new Thickness(7, 3, 7, 3),
@@ -210,8 +210,8 @@ public partial class NewsPanel : UserControl
             });
         }
 
-        Grid.SetRow(imgBorder, 0);
-        grid.Children.Add(imgBorder);
+        Grid.SetRow(imageArea, 0);
+        grid.Children.Add(imageArea);
 
         // ── Inhalt ─────────────────────────────────────────────────────────────
         var infoPanel = new StackPanel { Margin = new Thickness(14, 12, 14, 14) };

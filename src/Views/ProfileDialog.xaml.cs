@@ -137,8 +137,8 @@ public partial class ProfileDialog : Window
 
             var bio          = BioBox.Text.Trim();
             var customStatus = CustomStatusBox.Text.Trim();
-            var r2 = await ApiService.Instance.UpdateProfileAsync(bio, customStatus);
-            if (!r2.IsOk) { ShowStatus($"Profil-Update fehlgeschlagen: {r2.Error}", true); return; }
+            var profileResult = await ApiService.Instance.UpdateProfileAsync(bio, customStatus);
+            if (!profileResult.IsOk) { ShowStatus($"Profil-Update fehlgeschlagen: {profileResult.Error}", true); return; }
             s.AccountBio          = bio;
             s.AccountCustomStatus = customStatus;
 
