@@ -14,7 +14,7 @@ namespace GaldaRen.WPF.Views
         private static readonly Regex s_nicknamePattern = new(@"^[A-Za-z0-9_\-]{2,32}$");
 
         public string Host { get; private set; } = "127.0.0.1";
-        public ushort Port { get; private set; } = 9987;
+        public ushort Port { get; private set; } = Protocol.TcpPort;
         public string Nickname { get; private set; } = "";
         public string ServerKey { get; private set; } = "";
 

@@ -269,7 +269,6 @@ public partial class CreateChannelDialog : Window
         }
 
         bool isSpacer = _baseType == ChannelType.Spacer;
-        var  finalType = _baseType;
 
         // An unparsable, negative or over-65535 entry leaves maxUsers at 0, which means unlimited,
         // so bad input silently removes the limit instead of raising a validation message.
@@ -311,7 +310,7 @@ public partial class CreateChannelDialog : Window
             Password:      isSpacer ? "" : PwBox.Text,
             MaxUsers:      isSpacer ? (ushort)0 : maxUsers,
             IsPermanent:   !isSpacer && (PermanentBox.IsChecked ?? false),
-            Type:          finalType,
+            Type:          _baseType,
             IsLogChannel:  isLog,
             IsEdit:        _isEdit,
             RequiredRole:  requiredRole,

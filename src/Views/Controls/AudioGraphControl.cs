@@ -256,8 +256,7 @@ public sealed class WaveformControl : FrameworkElement
             lineFigure.Segments.Add(new LineSegment(new Point(x, y), true));
         }
         var lineGeom = new PathGeometry(new[] { lineFigure });
-        var col = LineColor;
-        var pen = new Pen(new SolidColorBrush(col) { Opacity = 0.9 }, 1.5)
+        var pen = new Pen(new SolidColorBrush(LineColor) { Opacity = 0.9 }, 1.5)
         {
             LineJoin = PenLineJoin.Round
         };
