@@ -94,7 +94,7 @@ public sealed class AppSettings
     /// 65535.
     /// </summary>
     [JsonPropertyName("autoConnectPort")]
-    public ushort AutoConnectPort { get; set; } = 9987;
+    public ushort AutoConnectPort { get; set; } = Protocol.TcpPort;
 
     [JsonPropertyName("audioPreset")]
     public string AudioPreset { get; set; } = "Balanced";
@@ -244,7 +244,7 @@ public sealed class SavedServer
     public string Host { get; set; } = "";
 
     [JsonPropertyName("port")]
-    public int Port { get; set; } = 9987;
+    public int Port { get; set; } = Protocol.TcpPort;
 
     [JsonPropertyName("nickname")]
     public string Nickname { get; set; } = "";

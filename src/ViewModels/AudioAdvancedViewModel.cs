@@ -55,8 +55,7 @@ public sealed class AudioAdvancedViewModel : ViewModelBase
         OnPropertyChanged(nameof(ManualPanelVisible));
         if (value != AudioPreset.Custom)
         {
-            var cfg = AudioPresets.Get(value);
-            PopulateFromConfig(cfg);
+            PopulateFromConfig(AudioPresets.Get(value));
             foreach (var card in Presets) card.IsSelected = card.Id == value;
         }
         OnPropertyChanged(nameof(ActivePresetDescription));
@@ -194,8 +193,7 @@ public sealed class AudioAdvancedViewModel : ViewModelBase
         }
         else
         {
-            var cfg = BuildCustomConfig();
-            engine.ApplyConfig(cfg);
+            engine.ApplyConfig(BuildCustomConfig());
         }
         StatusText = $"Applied: {PresetDisplayName}";
     }

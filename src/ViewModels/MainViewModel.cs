@@ -413,7 +413,7 @@ namespace GaldaRen.WPF.ViewModels
         public RelayCommand<ChatMessage>            DeleteMessageCommand { get; }
 
         private string _pendingHost      = "";
-        private ushort _pendingPort      = 9987;
+        private ushort _pendingPort      = Protocol.TcpPort;
         private string _pendingNickname  = "";
         private string _pendingServerKey = "";
 
@@ -1570,7 +1570,7 @@ namespace GaldaRen.WPF.ViewModels
                             yield return child;
                     }
             }
-            return Recurse(Channels.Cast<TreeNodeViewModel>());
+            return Recurse(Channels);
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ public sealed class UserNodeViewModel : TreeNodeViewModel
         : _info.IsServerMuted ? "🔇"
         : _info.IsMuted      ? "🔇"
         : _info.IsDeafened   ? "🔕"
-        : (byte)_info.Role >= (byte)UserRole.Mod ? "🛡" : "👤";
+        : _info.Role >= UserRole.Mod ? "🛡" : "👤";
 
     /// <summary>
     /// A new brush is built on every read, so each notification hands the binding a fresh object.

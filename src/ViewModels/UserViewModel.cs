@@ -191,6 +191,6 @@ public sealed class UserViewModel : ViewModelBase
     /// <summary>
     /// Both checks rely on UserRole numbering rising with rank; an admin is also a mod.
     /// </summary>
-    public bool IsAdmin => (byte)_info.Role >= (byte)UserRole.Admin;
-    public bool IsMod   => (byte)_info.Role >= (byte)UserRole.Mod;
+    public bool IsAdmin => _info.Role >= UserRole.Admin;
+    public bool IsMod   => _info.Role >= UserRole.Mod;
 }
