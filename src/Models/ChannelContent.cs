@@ -59,10 +59,10 @@ public sealed class ChannelContent
     public string ToJson() => JsonSerializer.Serialize(this, s_opts);
 
     /// <summary>
-    /// Despite the name, posts and their reaction lists are copied, so editing the clone leaves
-    /// this instance untouched.
+    /// Posts and their reaction lists are copied, so editing the clone leaves this instance
+    /// untouched.
     /// </summary>
-    public ChannelContent ShallowClone() => new()
+    public ChannelContent Clone() => new()
     {
         HeaderImageUrl = HeaderImageUrl,
         Description    = Description,

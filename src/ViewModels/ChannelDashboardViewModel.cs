@@ -313,9 +313,9 @@ public sealed class ChannelDashboardViewModel : ViewModelBase
                              uint myClientId, bool isAdmin)
     {
         _myClientId = myClientId;
-        // A shallow clone keeps the snapshot separate from the passed object's top-level fields,
-        // while nested lists may still be shared.
-        _lastContent = content.ShallowClone();
+        // The clone keeps the snapshot separate from the passed object, its posts and reactions
+        // included.
+        _lastContent = content.Clone();
 
         ChannelId     = channelId;
         ChannelName   = channelName;

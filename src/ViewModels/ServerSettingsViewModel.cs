@@ -27,8 +27,8 @@ namespace GaldaRen.WPF.ViewModels
         private string _description = "";
         private string _iconUrl = "";
         private string _bannerUrl = "";
-        private string _notifyChannelId = "0";
-        private string _defaultChannelId = "0";
+        private string _notifyChannelIdText = "0";
+        private string _defaultChannelIdText = "0";
         private string _welcomeMessage = "";
         private readonly int _accentColor;
 
@@ -56,13 +56,13 @@ namespace GaldaRen.WPF.ViewModels
         }
         public string NotifyChannelIdText
         {
-            get => _notifyChannelId;
-            set => Set(ref _notifyChannelId, value);
+            get => _notifyChannelIdText;
+            set => Set(ref _notifyChannelIdText, value);
         }
         public string DefaultChannelIdText
         {
-            get => _defaultChannelId;
-            set => Set(ref _defaultChannelId, value);
+            get => _defaultChannelIdText;
+            set => Set(ref _defaultChannelIdText, value);
         }
         public string WelcomeMessage
         {
@@ -188,8 +188,8 @@ namespace GaldaRen.WPF.ViewModels
             _description      = initial.Description;
             _iconUrl          = initial.IconUrl;
             _bannerUrl        = initial.BannerUrl;
-            _notifyChannelId  = initial.NotifyChannelId.ToString();
-            _defaultChannelId = initial.DefaultChannelId.ToString();
+            _notifyChannelIdText  = initial.NotifyChannelId.ToString();
+            _defaultChannelIdText = initial.DefaultChannelId.ToString();
             _welcomeMessage   = initial.WelcomeMessage;
             _accentColor      = initial.AccentColor;
             _net              = net;

@@ -119,7 +119,7 @@ public class ProtocolRuleTests
         Assert.Null(ChannelContent.FromJson("{\"posts\": 5"));
 
         var content = new ChannelContent { Posts = { new ChannelNewsPost { Title = "A", Reactions = { ["👍"] = [1] } } } };
-        var snapshot = content.ShallowClone();
+        var snapshot = content.Clone();
         content.Posts[0].Title = "B";
         content.Posts[0].Reactions["👍"].Add(2);
         Assert.Equal("A", snapshot.Posts[0].Title);
