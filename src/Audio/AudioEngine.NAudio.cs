@@ -106,8 +106,7 @@ public sealed partial class AudioEngine : IDisposable
 
     public void ApplyPreset(AudioPreset preset)
     {
-        var cfg = AudioPresets.Get(preset);
-        ApplyConfig(cfg);
+        ApplyConfig(AudioPresets.Get(preset));
     }
 
     public void ApplyConfig(PresetConfig cfg)
@@ -210,7 +209,7 @@ public sealed partial class AudioEngine : IDisposable
         {
             _capture = new WaveInEvent
             {
-                WaveFormat = new WaveFormat(SampleRate, 16, 1),
+                WaveFormat = new WaveFormat(SampleRate, 16, Channels),
                 BufferMilliseconds = 20
             };
             _capture.DataAvailable += OnCaptureData;
@@ -482,13 +481,12 @@ public sealed partial class AudioEngine : IDisposable
         StopMicMonitor();
         try
         {
-            var monFmt = new WaveFormat(SampleRate, 16, 1);
-            _monitorBuf = new BufferedWaveProvider(monFmt)
+            _monitorBuf = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, Channels))
             {
                 BufferDuration = TimeSpan.FromSeconds(2),
                 DiscardOnBufferOverflow = true
             };
-            var mix = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1))
+            var mix = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels))
             {
                 ReadFully = true
             };

@@ -46,7 +46,7 @@ public sealed partial class AudioEngine
                 private readonly ISampleProvider _pcmProvider;
 
                 public ISampleProvider SampleProvider => this;
-                public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1);
+                public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
                 public float LastRms { get; private set; }
 
                 public UserStream(int jitterMs)
@@ -54,7 +54,7 @@ public sealed partial class AudioEngine
                         // The jitter target is at least 2 frames; for example, 60 ms gives 3
                         // frames, and 30 ms rounds down to 1, which is raised to 2.
                         _targetBufferFrames = Math.Max(2, jitterMs / 20);
-                        _pcmBypass = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1))
+                        _pcmBypass = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, Channels))
                         {
                                 BufferDuration = TimeSpan.FromSeconds(1),
                                 DiscardOnBufferOverflow = true

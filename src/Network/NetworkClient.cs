@@ -94,7 +94,7 @@ public sealed class NetworkClient : IDisposable
     public string   ServerName    { get; private set; } = "";
     public UserRole MyRole        { get; private set; } = UserRole.Member;
     public string   ServerHost    { get; private set; } = "";
-    public int      ServerPort    { get; private set; } = 9987;
+    public int      ServerPort    { get; private set; } = Protocol.TcpPort;
     public bool     IsConnected   => _connected;
 
     // ============================================================
@@ -143,7 +143,7 @@ public sealed class NetworkClient : IDisposable
             var addrs = await Dns.GetHostAddressesAsync(host, ct);
             // Voice always goes to port 9988 on the first resolved address, whatever TCP port was
             // used. An empty resolution result throws and is reported through OnConnect.
-            _udpServer = new IPEndPoint(addrs[0], 9988);
+            _udpServer = new IPEndPoint(addrs[0], Protocol.UdpPort);
 
             // Fields are published only after TCP and DNS setup succeeded, so send methods see
             // null and do nothing before this point.
@@ -209,18 +209,18 @@ public sealed class NetworkClient : IDisposable
             // TCP header is 12 bytes: magic u32 at 0, type u16 at 5, payload length u32 at 7.
             // Bytes 4 and 11 are not read here. A 30-byte payload gives packetSize 42, and several
             // packets from one read are drained in this loop.
-            while (_recvBuf.Count >= 12) // minimum header size
+            while (_recvBuf.Count >= Protocol.HeaderSize)
             {
                 uint magic = (uint)(_recvBuf[0] | (_recvBuf[1]<<8) | (_recvBuf[2]<<16) | (_recvBuf[3]<<24));
                 // A wrong magic means the stream is out of step and there is no way to find the
                 // next packet. The loop returns, and the worker's finally closes the connection.
-                if (magic != 0x4E565343) { _connected = false; return; }
+                if (magic != Protocol.Magic) { _connected = false; return; }
                 var type = (MessageType)(ushort)(_recvBuf[5] | (_recvBuf[6]<<8));
                 uint payLen = (uint)(_recvBuf[7] | (_recvBuf[8]<<8) | (_recvBuf[9]<<16) | (_recvBuf[10]<<24));
                 // Packets over 4 MiB end the connection. The cap also keeps 12 + payLen well
                 // inside int range for the cast below.
-                if (payLen > 4 * 1024 * 1024) { _connected = false; return; }
-                int packetSize = 12 + (int)payLen;
+                if (payLen > Protocol.MaxPacket) { _connected = false; return; }
+                int packetSize = Protocol.HeaderSize + (int)payLen;
 
                 // This is a partial packet, so wait for more bytes. The header is parsed again on
                 // the next pass, since nothing has been consumed.
@@ -228,7 +228,7 @@ public sealed class NetworkClient : IDisposable
 
                 // The payload is copied out before the bytes are removed, so the reader owns its
                 // data independently of _recvBuf.
-                var payload = _recvBuf.GetRange(12, (int)payLen).ToArray();
+                var payload = _recvBuf.GetRange(Protocol.HeaderSize, (int)payLen).ToArray();
                 _recvBuf.RemoveRange(0, packetSize);
 
                 // A handler that throws, for example on a truncated payload, loses only that

@@ -63,22 +63,21 @@ public sealed class PacketBuilder
     public byte[] Finalise()
     {
         // Header: 12 bytes
-        var header = new byte[12];
-        const uint magic = 0x4E565343u;
-        header[0] = unchecked((byte)(magic));
-        header[1] = unchecked((byte)(magic >> 8));
-        header[2] = unchecked((byte)(magic >> 16));
-        header[3] = (byte)(magic >> 24);
-        header[4] = 1; // version
+        var header = new byte[Protocol.HeaderSize];
+        header[0] = unchecked((byte)(Protocol.Magic));
+        header[1] = unchecked((byte)(Protocol.Magic >> 8));
+        header[2] = unchecked((byte)(Protocol.Magic >> 16));
+        header[3] = (byte)(Protocol.Magic >> 24);
+        header[4] = Protocol.Version;
         ushort type = (ushort)_type;
         header[5] = (byte)type; header[6] = (byte)(type >> 8);
         uint len = (uint)_body.Count;
         header[7] = (byte)len; header[8] = (byte)(len >> 8); header[9] = (byte)(len >> 16); header[10] = (byte)(len >> 24);
         header[11] = 0; // no flags
 
-        var result = new byte[12 + _body.Count];
-        Array.Copy(header, 0, result, 0, 12);
-        _body.CopyTo(result, 12);
+        var result = new byte[Protocol.HeaderSize + _body.Count];
+        Array.Copy(header, 0, result, 0, Protocol.HeaderSize);
+        _body.CopyTo(result, Protocol.HeaderSize);
         return result;
     }
 }
