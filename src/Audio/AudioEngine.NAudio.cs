@@ -448,7 +448,7 @@ public sealed partial class AudioEngine : IDisposable
         if (codec == CodecPcm)
             stream.FeedPcm(data, 20, length);
         else
-            stream.Decode(data, 20, length, sequence);
+            stream.FeedOpus(data, 20, length, sequence);
 
         // LastRms for Opus streams is set on the render thread when a frame is decoded, so this
         // value can be up to one jitter buffer behind the frame just added.

@@ -62,7 +62,7 @@ public sealed partial class AudioEngine
                         _pcmProvider = _pcmBypass.ToSampleProvider();
                 }
 
-                public void Decode(byte[] data, int offset, int length, uint sequence)
+                public void FeedOpus(byte[] data, int offset, int length, uint sequence)
                 {
                         // Copy the encoded bytes — caller may reuse the receive buffer
                         var encoded = new byte[length];
